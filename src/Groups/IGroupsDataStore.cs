@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace NationalInstruments.SystemsManagementService.Infrastructure.Groups
+{
+    public interface IGroupsDataStore
+    {
+        Task<bool> InsertGroup(GroupEntry groupEntry);
+
+        Task<GroupEntry> GetGroup(string orgId, string groupId);
+
+        Task<IEnumerable<GroupEntry>> GetAllGroups(string orgId);
+
+        /// <summary>
+        /// Returns the ids that were removed, which may be fewer than those requested.
+        /// </summary>
+        Task<IEnumerable<string>> RemoveGroups(string orgId, IEnumerable<string> groupIds);
+    }
+}

@@ -1,0 +1,75 @@
+using MongoDB.Bson.Serialization.Attributes;
+using NationalInstruments.SystemsManagementService.Infrastructure.Extensions;
+using System;
+using System.Collections.Generic;
+
+namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs.V0
+{
+    /// <summary>
+    /// Represents a declaration of a minion job.
+    /// </summary>
+    [BsonIgnoreExtraElements]
+    public class JobConfigurationEntry :
+        System.IEquatable<JobConfigurationEntry>
+    {
+        /// <summary>
+        /// The parameterless constructor is needed so the BSON mapper can create the object.
+        /// </summary>
+        public JobConfigurationEntry()
+        {
+        }
+
+        public object Tgt { get; set; }
+
+        public object Fun { get; set; }
+
+        public List<object> Arg { get; set; }
+
+        public string User { get; set; }
+
+        public JobKeywordArguments JobKeywordArguments { get; set; }
+
+        /// <summary>
+        /// A shallow copy: Arg, Tgt, Fun and JobKeywordArguments are shared with the source, not
+        /// cloned.
+        /// </summary>
+        public JobConfigurationEntry(JobConfigurationEntry configuration)
+        {
+            User = configuration.User;
+            Tgt = configuration.Tgt;
+            Fun = configuration.Fun;
+            Arg = configuration.Arg;
+            JobKeywordArguments = configuration.JobKeywordArguments;
+        }
+
+        public override bool Equals(object obj)
+        {
+            return Equals(obj as JobConfigurationEntry);
+        }
+
+        public bool Equals(JobConfigurationEntry other)
+        {
+            // JobKeywordArguments is compared by reference with ==, while Arg is compared element
+            // by element. Tgt, Fun and Arg must be non-null on this side, or the comparison
+            // throws.
+            return other != null &&
+                    User == other.User &&
+                    JobKeywordArguments == other.JobKeywordArguments &&
+                    Tgt.Equals(other.Tgt) &&
+                    Fun.Equals(other.Fun) &&
+                    Arg.EnumerableEqual(other.Arg, new DeepObjectComparer());
+        }
+
+        public override int GetHashCode()
+        {
+            var hashCode = -291644342;
+            // User and JobKeywordArguments must be non-null, or this line or the next throws.
+            hashCode = hashCode * -1521134295 + User.GetHashCode(StringComparison.Ordinal);
+            hashCode = hashCode * -1521134295 + JobKeywordArguments.GetHashCode();
+            hashCode = hashCode * -1521134295 + new DeepObjectComparer().GetHashCode(Tgt);
+            hashCode = hashCode * -1521134295 + new DeepObjectComparer().GetHashCode(Fun);
+            hashCode = hashCode * -1521134295 + new DeepObjectComparer().GetHashCode(Arg);
+            return hashCode;
+        }
+    }
+}

@@ -1,0 +1,72 @@
+using MongoDB.Bson.Serialization.Attributes;
+using NationalInstruments.SystemsManagementService.Infrastructure.Extensions;
+using System;
+using System.Collections.Generic;
+using System.Text;
+
+namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs.V0
+{
+    /// <summary>
+    /// Represents the serialized result from a minion job run.
+    /// </summary>
+    [BsonIgnoreExtraElements]
+    public class JobResultEntry :
+        System.IEquatable<JobResultEntry>
+    {
+        public JobResultEntry()
+        {
+        }
+
+        /// <summary>
+        /// Copies references, so Return and StatusCode are shared with the source.
+        /// </summary>
+        public JobResultEntry(JobResultEntry result)
+        {
+            Return = result.Return;
+            Retcode = result.Retcode;
+            Success = result.Success;
+            StatusCode = result.StatusCode;
+        }
+
+        public object Return { get; set; }
+
+        public List<int> StatusCode { get; set; }
+
+        public object Retcode { get; set; }
+
+        public object Success { get; set; }
+
+        public override bool Equals(object obj)
+        {
+            return Equals(obj as JobResultEntry);
+        }
+
+        public bool Equals(JobResultEntry other)
+        {
+            // Return, Retcode and Success must be non-null on this side, or the comparison throws.
+            // StatusCode is left out, matching its exclusion from storage.
+            return other != null &&
+                    Return.Equals(other.Return) &&
+                    Retcode.Equals(other.Retcode) &&
+                    Success.Equals(other.Success);
+        }
+
+        public override int GetHashCode()
+        {
+            var hashCode = 162723743;
+            hashCode = hashCode * -1521134295 + new DeepObjectComparer().GetHashCode(Return);
+            hashCode = hashCode * -1521134295 + new DeepObjectComparer().GetHashCode(Retcode);
+            hashCode = hashCode * -1521134295 + new DeepObjectComparer().GetHashCode(Success);
+            return hashCode;
+        }
+
+        public override string ToString()
+        {
+            StringBuilder sb = new StringBuilder();
+            // Retcode and Success are passed to string.Join as a single object each.
+            sb.Append(" retcode:").Append(string.Join(", ", Retcode));
+            sb.Append(" success:").Append(string.Join(", ", Success));
+            return sb.ToString();
+        }
+    }
+}
