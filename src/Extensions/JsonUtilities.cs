@@ -45,7 +45,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Extensions
         /// <typeparam name="T">The type to deserialize to.</typeparam>
         /// <param name="value">The JSON to deseerialize.</param>
         /// <returns>Returns the deserialized value of the provided <paramref name="value"/></returns>
-        public static T Deserialize<T>(string value)
+        public static T Deserialize<T>(this string value)
         {
             return JsonSerializer.Deserialize<T>(value, _serializerSettings);
         }
@@ -57,7 +57,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Extensions
         /// <typeparam name="T">The type to deserialize to.</typeparam>
         /// <param name="value">The JSON to deseerialize.</param>
         /// <returns>Returns the deserialized value of the provided <paramref name="value"/></returns>
-        public static T DeserializeCustomObject<T>(string value)
+        public static T DeserializeCustomObject<T>(this string value)
         {
             return JsonSerializer.Deserialize<T>(value, _customObjectSerializerSettings);
         }
@@ -68,7 +68,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Extensions
         /// </summary>
         /// <param name="value">The JSON to deseerialize.</param>
         /// <returns>Returns the deserialized value of the provided <paramref name="value"/> into an <see cref="IDictionary{TKey, TValue}"/></returns>
-        public static IDictionary<string, object> DeserializeCustomObject(string value)
+        public static IDictionary<string, object> DeserializeCustomObject(this string value)
         {
             // Object-typed values inside the dictionary are also converted, and nested objects
             // become Dictionary<string, object>.
@@ -80,7 +80,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Extensions
         /// </summary>
         /// <param name="value">The object to serialize.</param>
         /// <returns>Returns the serialized JSON.</returns>
-        public static string Serialize(object value)
+        public static string Serialize(this object value)
         {
             // Always uses the plain options, because writing goes by runtime type anyway.
             return JsonSerializer.Serialize(value, _serializerSettings);

@@ -1,6 +1,7 @@
 using NationalInstruments.Skyline.DataStore.Core;
 using NationalInstruments.Skyline.DataStore.Providers.Mongo;
 using NationalInstruments.SystemsManagementService.Infrastructure.Jobs;
+using V0 = NationalInstruments.SystemsManagementService.Infrastructure.Jobs.V0;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;

@@ -5,7 +5,6 @@ using NationalInstruments.SystemLink.Auth;
 using NationalInstruments.SystemLink.Logging;
 using NationalInstruments.SystemsManagementService.EvtSource;
 using NationalInstruments.SystemsManagementService.Infrastructure.Extensions;
-using NationalInstruments.SystemsManagementService.Infrastructure.Salt.Exceptions;
 using Polly;
 using Polly.Retry;
 

@@ -8,7 +8,6 @@ using NationalInstruments.SystemLink.Logging;
 using NationalInstruments.SystemsManagementService.Infrastructure.Errors;
 using NationalInstruments.SystemsManagementService.Infrastructure.Extensions;
 using NationalInstruments.SystemsManagementService.Infrastructure.Jobs;
-using NationalInstruments.SystemsManagementService.Infrastructure.JsonConverter;
 
 namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
 {
@@ -317,8 +316,8 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
         private async Task<IEnumerable<string>> KeyAcceptAsync(string orgId,
             IEnumerable<MinionKeyActionRequestModel> authorizedKeyActions)
         {
-            // An Unknown action is treated as accept.
-            var keys = GetKeys(authorizedKeyActions, t => t.Action == ManageKeysAction.Unknown || t.Action == ManageKeysAction.ActivateAccept);
+            // Accept, the default action, and ActivateAccept both run key.accept.
+            var keys = GetKeys(authorizedKeyActions, t => t.Action == ManageKeysAction.Accept || t.Action == ManageKeysAction.ActivateAccept);
 
             if (!keys.Any())
             {
