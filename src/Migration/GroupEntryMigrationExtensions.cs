@@ -14,10 +14,11 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Migration
         /// <returns>The V1 DTO</returns>
         public static GroupEntry ToGroupEntryV1(this Groups.V0.GroupEntry group)
         {
-            // Only the name, id and last-updated timestamp carry over; any other V1 field keeps
-            // the value set by the GroupEntry constructor or its default.
-            return new GroupEntry(group.Name, group.Id)
+            // Only the name, id and last-updated timestamp carry over; the org stays unset until
+            // the migration assigns the server's org.
+            return new GroupEntry(null, group.Name)
             {
+                Id = group.Id,
                 LastUpdatedTimestamp = group.LastUpdatedTimestamp
             };
         }
