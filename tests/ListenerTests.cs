@@ -109,8 +109,9 @@ namespace Tests
             await listener.ListenForEvents();
 
             Assert.Contains("connected", _raised);
-            await StubServer.Eventually(() => _raised.Count == Expected.Length + 1);
-            Assert.Equal(Expected, _raised.Where(r => r != "connected").OrderBy(r => r));
+            // An event may be handled again when a poll comes before its acknowledgement.
+            await StubServer.Eventually(() => Expected.All(_raised.Contains));
+            Assert.Equal(Expected, _raised.Where(r => r != "connected").Distinct().OrderBy(r => r));
             await StubServer.Eventually(() => !logger.Errors.IsEmpty);
             await StubServer.Eventually(() => events.RetrieveEvents(Store.Org, "key", 100).Result.Events.Count() == 1);
             Assert.Equal("{\"orgId\":\"org-1\"}", (await events.RetrieveEvents(Store.Org, "key", 100)).Events.Single().Data);
