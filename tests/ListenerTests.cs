@@ -78,11 +78,16 @@ namespace Tests
 
             await listener.ListenForEvents();
             await StubServer.Eventually(() => _raised.Contains("connected"));
-            await Task.Delay(200);
+            await StubServer.Eventually(() =>
+            {
+                // The stream is open once a probe event comes through it.
+                _server.Post("stub/events", "{\"tag\":\"nisysmgmt/status/update/probe\",\"data\":{\"id\":\"probe\",\"data\":{\"data\":{\"cpu\":0}}}}").Wait();
+                return _raised.Contains("status probe 0");
+            });
             await PublishAll();
 
-            await StubServer.Eventually(() => _raised.Count == Expected.Length + 1);
-            Assert.Equal(Expected, _raised.Where(r => r != "connected").OrderBy(r => r));
+            await StubServer.Eventually(() => Expected.All(_raised.Contains));
+            Assert.Equal(Expected, _raised.Where(r => r != "connected" && r != "status probe 0").OrderBy(r => r));
 
             await _server.Post("stub/disconnect", "{}");
             await StubServer.Eventually(() => _raised.Count(r => r == "connected") == 2);

@@ -60,7 +60,7 @@ namespace Tests
             var single = await Minions.QueryMinions(Store.Org, Policies, new Query { Filter = "Workspace == \"ws-1\"", Projection = "Id", OrderBy = "Id", Skip = 1, Take = 1 });
             Assert.Equal(new object[] { "m2" }, single);
 
-            var grains = (await Minions.QueryMinions(Store.Org, Policies, new Query { Filter = "Grains.Data[\"os\"] == \"linux\"", Projection = "new(Id, Alias)" })).Cast<dynamic>();
+            var grains = (await Minions.QueryMinions(Store.Org, Policies, new Query { Filter = "Grains.Data.Keys.Contains(\"os\") && Grains.Data[\"os\"] == \"linux\"", Projection = "new(Id, Alias)" })).Cast<dynamic>();
             Assert.Equal(new[] { "m1" }, grains.Select(r => (string)r.Id));
         }
 

@@ -64,16 +64,13 @@ namespace NationalInstruments.Skyline.DataStore.Expressions
 
         protected override Expression VisitMethodCall(MethodCallExpression node)
         {
-            var isKeysContains = node.Method.Name == nameof(Enumerable.Contains) && node.Method.IsStatic && node.Arguments.Count == 2
-                ? node.Arguments[0]
-                : node.Method.Name == nameof(Enumerable.Contains) && node.Arguments.Count == 1 ? node.Object : null;
-            if (isKeysContains is MemberExpression keys && keys.Member.Name == nameof(Dictionary<TKey, TValue>.Keys)
+            // Either d.Keys.Contains(k) or Enumerable.Contains(d.Keys, k).
+            var keys = node.Method.Name == nameof(Enumerable.Contains) ? (node.Object ?? node.Arguments[0]) as MemberExpression : null;
+            if (keys != null && keys.Member.Name == nameof(IDictionary<TKey, TValue>.Keys)
                 && typeof(IDictionary<TKey, TValue>).IsAssignableFrom(keys.Expression.Type))
             {
-                var dictionary = Visit(keys.Expression);
-                var key = Visit(node.Arguments[node.Arguments.Count - 1]);
                 var containsKey = typeof(IDictionary<TKey, TValue>).GetMethod(nameof(IDictionary<TKey, TValue>.ContainsKey));
-                return Expression.Call(Expression.Convert(dictionary, typeof(IDictionary<TKey, TValue>)), containsKey, key);
+                return Expression.Call(Expression.Convert(Visit(keys.Expression), typeof(IDictionary<TKey, TValue>)), containsKey, Visit(node.Arguments.Last()));
             }
 
             return base.VisitMethodCall(node);
