@@ -166,7 +166,7 @@ namespace Servers
             return body != null && (string)body["username"] == _user && (string)body["password"] == _password && (string)body["eauth"] == _eauth;
         }
 
-        private static async Task<JsonObject> ReadBody(HttpRequest request)
+        internal static async Task<JsonObject> ReadBody(HttpRequest request)
         {
             try
             {

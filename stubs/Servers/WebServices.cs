@@ -26,19 +26,14 @@ namespace Servers
             MapAuth(services);
         }
 
-        private static async Task<JsonObject> ReadBody(HttpRequest request)
-        {
-            return (await JsonNode.ParseAsync(request.Body))?.AsObject() ?? new JsonObject();
-        }
-
         private static string OrgId(HttpRequest request) => request.Headers["X-Org-Id"].ToString();
 
         private static void MapEvents(RouteGroupBuilder services, EventHub events)
         {
             services.MapPost("nisysmgmtevent/v1/events/retrieve", async (HttpRequest request) =>
-                Results.Json(new JsonObject { ["events"] = events.Retrieve(OrgId(request), (int?)(await ReadBody(request))["maxBatchSize"] ?? 0) }));
+                Results.Json(new JsonObject { ["events"] = events.Retrieve(OrgId(request), (int?)(await SaltApi.ReadBody(request))["maxBatchSize"] ?? 0) }));
             services.MapPost("nisysmgmtevent/v1/events/acknowledge", async (HttpRequest request) =>
-                events.Acknowledge(OrgId(request), (string)(await ReadBody(request))["id"]) ? Results.Ok() : Results.NotFound());
+                events.Acknowledge(OrgId(request), (string)(await SaltApi.ReadBody(request))["id"]) ? Results.Ok() : Results.NotFound());
         }
 
         private static JsonObject NotLicensed(JsonNode component) => new JsonObject
@@ -54,12 +49,12 @@ namespace Servers
         {
             services.MapPost("nilicense/v1/components/statuses", async (HttpRequest request) =>
             {
-                var components = (await ReadBody(request))["components"] as JsonArray ?? new JsonArray();
+                var components = (await SaltApi.ReadBody(request))["components"] as JsonArray ?? new JsonArray();
                 return Results.Json(new JsonObject { ["result"] = new JsonArray(components.Select(c => (JsonNode)NotLicensed(c)).ToArray()) });
             });
             services.MapPost("nilicense/v1/components/checkout-user-licenses", async (HttpRequest request) =>
             {
-                var body = await ReadBody(request);
+                var body = await SaltApi.ReadBody(request);
                 var components = body["components"] as JsonArray ?? new JsonArray();
                 var failures = (body["users"] as JsonArray ?? new JsonArray())
                     .SelectMany(user => components.Select(c => (JsonNode)new JsonObject { ["user"] = (string)user, ["componentStatus"] = NotLicensed(c) }));
@@ -120,7 +115,7 @@ namespace Servers
             });
             services.MapPost("niauth/v1/policies", async (HttpRequest request) =>
             {
-                var body = await ReadBody(request);
+                var body = await SaltApi.ReadBody(request);
                 var templateId = (string)body["templateId"];
                 if (!templates.Any(t => (string)t["id"] == templateId))
                 {
@@ -154,7 +149,7 @@ namespace Servers
             });
             services.MapPost("niauth/v1/keys", async (HttpRequest request) =>
             {
-                var body = await ReadBody(request);
+                var body = await SaltApi.ReadBody(request);
                 var policyIds = (body["policyIds"] as JsonArray ?? new JsonArray()).Select(p => (string)p).ToList();
                 lock (keys)
                 {
