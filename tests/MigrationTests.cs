@@ -73,6 +73,13 @@ namespace Tests
             };
             await new MongoDataProvider<JobV0.JobEntry>(sms, "jobs", new JobV0.JobsBsonDataModelRegistrar())
                 .Insert(new[] { Job("test.ping", 3), Job("nisysmgmt.set_superuser_password", 0) });
+
+            // A password job whose functions are stored as plain arrays.
+            var listed = Job("x", 0).ToBsonDocument();
+            var functions = new BsonArray { "pkg.install", "nisysmgmt.set_superuser_password" };
+            listed["fun"] = functions;
+            listed["conf"]["fun"] = functions;
+            await new MongoDataProvider<BsonDocument>(sms, "jobs", null).Insert(listed);
         }
 
         [Fact]

@@ -128,6 +128,10 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
                 case ExpressionType.Convert:
                 case ExpressionType.ConvertChecked:
                 case ExpressionType.TypeAs:
+                    // A cast of a stored object names the type its stored value is read as.
+                    var operand = ((UnaryExpression)node).Operand;
+                    return (node.Type != typeof(object) && operand.Type == typeof(object)
+                        ? TryLookup(operand, node.Type, readAs: BsonSerializer.LookupSerializer(node.Type)) : null) ?? base.Visit(node);
                 case ExpressionType.Quote:
                 case ExpressionType.Lambda:
                     return base.Visit(node);
@@ -152,17 +156,19 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
             }
         }
 
-        private Expression TryLookup(Expression chain, Type type, bool length = false, bool lengthOfArrayOnly = false)
+        private Expression TryLookup(Expression chain, Type type, bool length = false, bool lengthOfArrayOnly = false, IBsonSerializer readAs = null)
         {
             var steps = new List<Expression>();
             if (!TryParseChain(chain, steps, out var serializer) || steps.Count == 0
-                || (lengthOfArrayOnly && serializer is not IBsonArraySerializer))
+                || (lengthOfArrayOnly && serializer is not IBsonArraySerializer)
+                || (readAs != null && serializer.ValueType != typeof(object)))
             {
                 return null;
             }
 
             var lookup = Expression.Call(LookupMethod, _document, Expression.NewArrayInit(typeof(object), steps),
-                Expression.Constant(serializer, typeof(IBsonSerializer)), Expression.Constant(type, typeof(Type)), Expression.Constant(length));
+                Expression.Constant(readAs ?? serializer, typeof(IBsonSerializer)), Expression.Constant(type, typeof(Type)),
+                Expression.Constant(length), Expression.Constant(readAs != null));
             return Expression.Convert(lookup, type);
         }
 
@@ -222,9 +228,10 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
 
         /// <summary>
         /// The value at the path, deserialized; a missing element gives the default of the type.
-        /// Strings step into documents, integers into arrays.
+        /// Strings step into documents, integers into arrays. A value read through a cast that it
+        /// does not fit also gives the default.
         /// </summary>
-        private static object Lookup(BsonDocument document, object[] path, IBsonSerializer serializer, Type type, bool length)
+        private static object Lookup(BsonDocument document, object[] path, IBsonSerializer serializer, Type type, bool length, bool cast)
         {
             BsonValue current = document;
             foreach (var step in path)
@@ -248,7 +255,14 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
                 return current is BsonArray counted ? counted.Count : Default(type);
             }
 
-            return Deserialize(current, serializer) ?? Default(type);
+            try
+            {
+                return Deserialize(current, serializer) ?? Default(type);
+            }
+            catch (Exception e) when (cast && (e is FormatException || e is BsonException))
+            {
+                return Default(type);
+            }
         }
 
         private static object Default(Type type) => type.IsValueType ? Activator.CreateInstance(type) : null;
