@@ -131,7 +131,7 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
                     // A cast of a stored object names the type its stored value is read as.
                     var operand = ((UnaryExpression)node).Operand;
                     return (node.Type != typeof(object) && operand.Type == typeof(object)
-                        ? TryLookup(operand, node.Type, readAs: BsonSerializer.LookupSerializer(node.Type)) : null) ?? base.Visit(node);
+                        ? TryLookup(operand, node.Type, cast: true) : null) ?? base.Visit(node);
                 case ExpressionType.Quote:
                 case ExpressionType.Lambda:
                     return base.Visit(node);
@@ -156,19 +156,19 @@ namespace NationalInstruments.Skyline.DataStore.Providers.Mongo
             }
         }
 
-        private Expression TryLookup(Expression chain, Type type, bool length = false, bool lengthOfArrayOnly = false, IBsonSerializer readAs = null)
+        private Expression TryLookup(Expression chain, Type type, bool length = false, bool lengthOfArrayOnly = false, bool cast = false)
         {
             var steps = new List<Expression>();
             if (!TryParseChain(chain, steps, out var serializer) || steps.Count == 0
                 || (lengthOfArrayOnly && serializer is not IBsonArraySerializer)
-                || (readAs != null && serializer.ValueType != typeof(object)))
+                || (cast && serializer.ValueType != typeof(object)))
             {
                 return null;
             }
 
             var lookup = Expression.Call(LookupMethod, _document, Expression.NewArrayInit(typeof(object), steps),
-                Expression.Constant(readAs ?? serializer, typeof(IBsonSerializer)), Expression.Constant(type, typeof(Type)),
-                Expression.Constant(length), Expression.Constant(readAs != null));
+                Expression.Constant(cast ? BsonSerializer.LookupSerializer(type) : serializer, typeof(IBsonSerializer)), Expression.Constant(type, typeof(Type)),
+                Expression.Constant(length), Expression.Constant(cast));
             return Expression.Convert(lookup, type);
         }
 
