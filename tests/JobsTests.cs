@@ -117,6 +117,7 @@ namespace Tests
             Assert.Equal("image", await _jobs.GetSystemImageInstalledTime(id));
             await _jobs.SetJobMinionNetworkSettings(id, "eth0");
             Assert.Equal("eth0", await _jobs.GetJobMinionNetworkSettings(id));
+            Assert.Equal("boot", await _jobs.GetJobMinionBootTime(id));
             Assert.True(await _jobs.SetJobResent(id));
             Assert.False(await _jobs.SetJobResent(id));
             Assert.Equal(50L, ((IDictionary<string, object>)(await _jobs.GetJob(id)).Metadata["progress_info"])["percent"]);

@@ -42,22 +42,22 @@ namespace Tests
             public MongoDataContext Context() => new MongoDataContext(Settings);
         }
 
-        private async Task FillVersionZero(string groupId)
+        private async Task FillVersionZero(string groupId, string otherGroupId)
         {
             var sms = _sms.Context();
             await new MongoDataProvider<GroupV0.GroupEntry>(sms, "groups", new GroupV0.GroupsBsonDataModelRegistrar())
-                .Insert(new GroupV0.GroupEntry("lab", groupId) { Gid = "old-gid" });
+                .Insert(new[] { new GroupV0.GroupEntry("lab", groupId) { Gid = "old-gid" }, new GroupV0.GroupEntry("shop", otherGroupId) { Gid = "old-gid-2" } });
 
-            MinionV0.MinionEntry Minion(string id) => new MinionV0.MinionEntry
+            MinionV0.MinionEntry Minion(string id, params string[] groups) => new MinionV0.MinionEntry
             {
                 Id = id,
                 Connected = new MinionV0.MinionConnection { State = 2, LastUpdateTimestamp = DateTime.Now },
-                Groups = new MinionV0.MinionStringListDataProperty { Data = new List<string> { "old-gid" } },
+                Groups = new MinionV0.MinionStringListDataProperty { Data = groups.ToList() },
                 Grains = new MinionV0.MinionDictionaryDataProperty { Data = new Dictionary<string, object> { { "localhost", "host-" + id } } },
                 Packages = new MinionV0.MinionDictionaryDataProperty { Data = new Dictionary<string, object> { { "ni-foo", new Dictionary<string, object> { { "version", "10.1" } } } } },
             };
             await new MongoDataProvider<MinionV0.MinionEntry>(sms, "systems", new MinionV0.MinionsBsonDataModelRegistrar())
-                .Insert(new[] { Minion("m1"), Minion("m2") });
+                .Insert(new[] { Minion("m1", "old-gid"), Minion("m2", "old-gid", "old-gid-2") });
 
             JobV0.JobEntry Job(string function, int state) => new JobV0.JobEntry
             {
@@ -71,8 +71,11 @@ namespace Tests
                 },
                 Result = new JobV0.JobResultEntry { Retcode = 0, Success = true, Return = "done" },
             };
+            var twoCalls = Job("pkg.install", 1);
+            twoCalls.Functions = twoCalls.Config.Fun = new List<object> { "pkg.install", "test.ping" };
+            twoCalls.Config.Arg = new List<object> { new List<object> { "ni-foo" }, new List<object>() };
             await new MongoDataProvider<JobV0.JobEntry>(sms, "jobs", new JobV0.JobsBsonDataModelRegistrar())
-                .Insert(new[] { Job("test.ping", 3), Job("nisysmgmt.set_superuser_password", 0) });
+                .Insert(new[] { Job("test.ping", 3), Job("nisysmgmt.set_superuser_password", 0), twoCalls });
 
             // A password job whose functions are stored as plain arrays.
             var listed = Job("x", 0).ToBsonDocument();
@@ -86,7 +89,8 @@ namespace Tests
         public async Task CarriesVersionZeroDataThroughEveryStep()
         {
             var groupId = ObjectId.GenerateNewId().ToString();
-            await FillVersionZero(groupId);
+            var otherGroupId = ObjectId.GenerateNewId().ToString();
+            await FillVersionZero(groupId, otherGroupId);
 
             await _manager.Migrate(new ConsoleLogger(LogLevel.Warning));
 
@@ -98,6 +102,7 @@ namespace Tests
             var minions = new MinionsDataStore(new MongoDataProvider<MinionEntry>(context, "systems", new MinionsBsonDataModelRegistrar()));
             var m1 = await minions.GetMinion(Store.Org, "m1");
             Assert.Equal(new[] { groupId }, m1.Groups.Data);
+            Assert.Equal(new[] { groupId, otherGroupId }, (await minions.GetMinion(Store.Org, "m2")).Groups.Data);
             Assert.Equal(("ws-default", "host-m1", "lab", MinionState.CONNECTED), (m1.Workspace, m1.Alias, m1.Properties.Data["Group"], m1.Connected.Data.State));
             Assert.NotNull(m1.Internals);
             Assert.Equal(DateTime.MinValue, m1.Connected.LastPresentTimestamp);
@@ -111,7 +116,20 @@ namespace Tests
             Assert.Equal(new[] { "test.ping" }, job.Config.Fun);
             Assert.Equal(Store.Org, job.GetOrgId());
             Assert.Equal(new object[] { "done" }, job.Result.Return);
+            var twoCalls = (await jobs.GetJobs(JobState.OutOfQueue)).Single();
+            Assert.Equal(new[] { new List<object> { "ni-foo" }, new List<object>() }, twoCalls.Config.Arg);
             Assert.Empty(await jobs.GetJobs(null, null, null, "nisysmgmt.set_superuser_password", null, 0, 0));
+        }
+
+        [Fact]
+        public void ComparesAndDowngradesEntriesByContent()
+        {
+            JobV0.JobResultEntry Result() => new JobV0.JobResultEntry { Return = new List<object> { "a" }, Retcode = new List<object> { 0 }, Success = true };
+
+            Assert.Equal(Result(), Result());
+            Assert.NotEqual(new JobV0.JobResultEntry(), Result());
+            Assert.Single(new HashSet<JobV0.JobEntry> { new JobV0.JobEntry { Id = "m1" } });
+            Assert.Null(new JobEntry { Result = new JobResultEntry { Return = new List<object>() } }.ToJobEntryV0().Result.StatusCode);
         }
 
         [Fact]

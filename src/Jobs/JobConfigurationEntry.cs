@@ -65,9 +65,9 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         public override int GetHashCode()
         {
             int hashCode = -291644342;
-            // Hashing throws when User or any list is null, so only fully populated entries can be
-            // hashed.
-            hashCode = hashCode * -1521134295 + User.GetHashCode(StringComparison.InvariantCulture);
+            // A null User hashes as 0 and a null list as the seed, so an entry without a user can
+            // be hashed.
+            hashCode = hashCode * -1521134295 + (User?.GetHashCode(StringComparison.InvariantCulture) ?? 0);
             hashCode = hashCode * -1521134295 + Tgt.GetEnumerableHashCode();
             hashCode = hashCode * -1521134295 + Fun.GetEnumerableHashCode();
             hashCode = hashCode * -1521134295 + new DeepObjectComparer().GetHashCode(Arg);

@@ -156,19 +156,19 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// </summary>
         public JobEntry(JobEntry job)
         {
-            // Scheduled and Completing timestamps are not copied, so a clone has them null. Equals
-            // ignores them, so a clone still compares equal.
             Id = job.Id;
             Jid = job.Jid;
             CreatedTimestamp = job.CreatedTimestamp;
             DispatchedTimestamp = job.DispatchedTimestamp;
+            ScheduledTimestamp = job.ScheduledTimestamp;
+            CompletingTimestamp = job.CompletingTimestamp;
             LastUpdatedTimestamp = job.LastUpdatedTimestamp;
             State = job.State;
             // Metadata is shared by reference, so metadata changes on the copy affect the
             // original.
             Metadata = job.Metadata;
-            // Config is copied shallowly, and the copy constructor throws when job.Config is null.
-            Config = new JobConfigurationEntry(job.Config);
+            // Config is copied shallowly; a null Config stays null.
+            Config = job.Config == null ? null : new JobConfigurationEntry(job.Config);
             Result = job.Result == null ? null : new JobResultEntry(job.Result);
         }
 
@@ -192,17 +192,17 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         public override int GetHashCode()
         {
             int hashCode = 1438684895;
-            // Hashing throws when Id, Config or Result is null, for example before Id is assigned
-            // by storage.
-            hashCode = hashCode * -1521134295 + Id.GetHashCode(StringComparison.InvariantCulture);
-            hashCode = hashCode * -1521134295 + Jid.GetHashCode(StringComparison.InvariantCulture);
+            // A null Id, Jid, Config or Result hashes as 0, for example before Id is assigned by
+            // storage, just as Equals accepts those nulls.
+            hashCode = hashCode * -1521134295 + (Id?.GetHashCode(StringComparison.InvariantCulture) ?? 0);
+            hashCode = hashCode * -1521134295 + (Jid?.GetHashCode(StringComparison.InvariantCulture) ?? 0);
             hashCode = hashCode * -1521134295 + CreatedTimestamp.GetHashCode();
             hashCode = hashCode * -1521134295 + DispatchedTimestamp.GetHashCode();
             hashCode = hashCode * -1521134295 + LastUpdatedTimestamp.GetHashCode();
             hashCode = hashCode * -1521134295 + State.GetHashCode();
             hashCode = hashCode * -1521134295 + new DeepObjectComparer().GetHashCode(Metadata);
-            hashCode = hashCode * -1521134295 + Config.GetHashCode();
-            hashCode = hashCode * -1521134295 + Result.GetHashCode();
+            hashCode = hashCode * -1521134295 + (Config?.GetHashCode() ?? 0);
+            hashCode = hashCode * -1521134295 + (Result?.GetHashCode() ?? 0);
             return hashCode;
         }
 

@@ -67,8 +67,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// </summary>
         public static bool HasNetworkSettingsSet(this JobEntry job)
         {
-            // Checks the same key as HasBootTimeSet.
-            return HasMetadata(job, "minion_boot_time");
+            return HasMetadata(job, "minion_network_settings");
         }
 
         public static bool DeleteOnSuccess(this JobEntry job)
@@ -171,11 +170,11 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
             }
 
             configuration.Fun.Add(functionName);
-            // When arguments is null and Arg exists, no entry is added for the new function and
-            // the indexes stop lining up.
-            if (arguments != null)
+            // When Arg exists, a null arguments list adds an empty entry, so the indexes keep
+            // lining up.
+            if (configuration.Arg != null)
             {
-                configuration.Arg.Add(arguments);
+                configuration.Arg.Add(arguments ?? new List<object>());
             }
 
             return job;
@@ -359,8 +358,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
 
         public static object GetNetworkSettings(this JobEntry job)
         {
-            // Reads the boot-time key, like HasNetworkSettingsSet.
-            return job.GetMetadata<object>("minion_boot_time", null);
+            return job.GetMetadata<object>("minion_network_settings", null);
         }
 
         public static string GetResendJobIdIfNotRunning(this JobEntry job)

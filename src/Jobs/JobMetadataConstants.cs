@@ -240,7 +240,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// <summary>
         /// The metadata key used for the minion network settings.
         /// </summary>
-        public const string MinionNetworkSettingsMetadataKey = MinionBootTimeMetadataKey;
+        public const string MinionNetworkSettingsMetadataKey = "minion_network_settings";
 
         /// <summary>
         /// If the "refresh_minion_cache" metadata key is "feeds", this will contain the result of the refreshed feeds data

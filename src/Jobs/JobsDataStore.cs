@@ -265,13 +265,13 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// <inheritdoc />
         public async Task SetJobMinionNetworkSettings(SaltJobResourceId job, object networkSettings)
         {
-            await SetJobMinionMetadata(job.JobId, job.MinionId, "minion_boot_time", networkSettings);
+            await SetJobMinionMetadata(job.JobId, job.MinionId, "minion_network_settings", networkSettings);
         }
 
         /// <inheritdoc />
         public async Task<object> GetJobMinionNetworkSettings(SaltJobResourceId job)
         {
-            return await GetJobMinionMetadata(job.JobId, job.MinionId, "minion_boot_time");
+            return await GetJobMinionMetadata(job.JobId, job.MinionId, "minion_network_settings");
         }
 
         /// <inheritdoc />

@@ -56,7 +56,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Migration
 
             return new JobConfigurationEntry()
             {
-                Arg = new List<List<object>> { configurationEntry.Arg },
+                Arg = GetArgumentsFromObject(configurationEntry.Arg, configurationEntry.Fun),
                 Fun = GetItemsFromObject<string>(configurationEntry.Fun),
                 Tgt = GetItemsFromObject<string>(configurationEntry.Tgt),
                 User = configurationEntry.User
@@ -156,7 +156,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Migration
                 Retcode = resultEntry.Retcode,
                 Return = resultEntry.Return ?? Enumerable.Empty<object>().ToList(),
                 Success = resultEntry.Success,
-                StatusCode = resultEntry.Retcode.ToList()
+                StatusCode = resultEntry.Retcode?.ToList()
             };
         }
 

@@ -89,10 +89,13 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Migration
                 var grpId = groupsV0.FirstOrDefault(g => g.Id == group.Id)?.Gid;
                 if (grpId != null && !string.IsNullOrEmpty(grpId))
                 {
-                    // Every minion whose group list holds the old Gid gets the list replaced with
-                    // just the new group Id, so any other entries in that list are dropped.
-                    await minionProvider.Update(m => m.Groups.Data.Contains(grpId),
-                        new Changes<MinionEntry>().Add(m => m.Groups.Data, new List<string> {group.Id}));
+                    // In every minion whose group list holds the old Gid, that entry is replaced with
+                    // the new group Id, so the minion's other groups are kept.
+                    foreach (var minion in await minionProvider.Get(m => m.Groups.Data.Contains(grpId)))
+                    {
+                        await minionProvider.Update(m => m.Id == minion.Id,
+                            new Changes<MinionEntry>().Add(m => m.Groups.Data, minion.Groups.Data.Select(id => id == grpId ? group.Id : id).ToList()));
+                    }
                 }
             }
         }

@@ -49,23 +49,21 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs.V0
 
         public bool Equals(JobConfigurationEntry other)
         {
-            // JobKeywordArguments is compared by reference with ==, while Arg is compared element
-            // by element. Tgt, Fun and Arg must be non-null on this side, or the comparison
-            // throws.
+            // JobKeywordArguments, Tgt, Fun and Arg are compared by content, as they are hashed.
             return other != null &&
                     User == other.User &&
-                    JobKeywordArguments == other.JobKeywordArguments &&
-                    Tgt.Equals(other.Tgt) &&
-                    Fun.Equals(other.Fun) &&
+                    object.Equals(JobKeywordArguments, other.JobKeywordArguments) &&
+                    new DeepObjectComparer().Equals(Tgt, other.Tgt) &&
+                    new DeepObjectComparer().Equals(Fun, other.Fun) &&
                     Arg.EnumerableEqual(other.Arg, new DeepObjectComparer());
         }
 
         public override int GetHashCode()
         {
             var hashCode = -291644342;
-            // User and JobKeywordArguments must be non-null, or this line or the next throws.
-            hashCode = hashCode * -1521134295 + User.GetHashCode(StringComparison.Ordinal);
-            hashCode = hashCode * -1521134295 + JobKeywordArguments.GetHashCode();
+            // A null User or JobKeywordArguments hashes as 0.
+            hashCode = hashCode * -1521134295 + (User?.GetHashCode(StringComparison.Ordinal) ?? 0);
+            hashCode = hashCode * -1521134295 + (JobKeywordArguments?.GetHashCode() ?? 0);
             hashCode = hashCode * -1521134295 + new DeepObjectComparer().GetHashCode(Tgt);
             hashCode = hashCode * -1521134295 + new DeepObjectComparer().GetHashCode(Fun);
             hashCode = hashCode * -1521134295 + new DeepObjectComparer().GetHashCode(Arg);

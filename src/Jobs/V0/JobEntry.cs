@@ -106,16 +106,16 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs.V0
         public override int GetHashCode()
         {
             var hashCode = 1438684895;
-            // Id, Jid, JobStateData, Config and Result must all be non-null, or the hash throws. A
-            // job with no Result therefore cannot be hashed.
-            hashCode = hashCode * -1521134295 + Id.GetHashCode(StringComparison.Ordinal);
-            hashCode = hashCode * -1521134295 + Jid.GetHashCode(StringComparison.Ordinal);
-            hashCode = hashCode * -1521134295 + JobStateData.GetHashCode();
+            // A null Id, Jid, JobStateData, Config or Result hashes as 0, as Equals accepts those
+            // nulls, so a new or unfinished job can be hashed.
+            hashCode = hashCode * -1521134295 + (Id?.GetHashCode(StringComparison.Ordinal) ?? 0);
+            hashCode = hashCode * -1521134295 + (Jid?.GetHashCode(StringComparison.Ordinal) ?? 0);
+            hashCode = hashCode * -1521134295 + (JobStateData?.GetHashCode() ?? 0);
             hashCode = hashCode * -1521134295 + CreatedTimestamp.GetHashCode();
             hashCode = hashCode * -1521134295 + LastUpdatedTimestamp.GetHashCode();
             hashCode = hashCode * -1521134295 + State.GetHashCode();
-            hashCode = hashCode * -1521134295 + Config.GetHashCode();
-            hashCode = hashCode * -1521134295 + Result.GetHashCode();
+            hashCode = hashCode * -1521134295 + (Config?.GetHashCode() ?? 0);
+            hashCode = hashCode * -1521134295 + (Result?.GetHashCode() ?? 0);
             return hashCode;
         }
 

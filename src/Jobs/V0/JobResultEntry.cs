@@ -43,12 +43,13 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs.V0
 
         public bool Equals(JobResultEntry other)
         {
-            // Return, Retcode and Success must be non-null on this side, or the comparison throws.
-            // StatusCode is left out, matching its exclusion from storage.
+            // Return, Retcode and Success are compared by content, as they are hashed, and may be
+            // null. StatusCode is left out, matching its exclusion from storage.
+            var comparer = new DeepObjectComparer();
             return other != null &&
-                    Return.Equals(other.Return) &&
-                    Retcode.Equals(other.Retcode) &&
-                    Success.Equals(other.Success);
+                    comparer.Equals(Return, other.Return) &&
+                    comparer.Equals(Retcode, other.Retcode) &&
+                    comparer.Equals(Success, other.Success);
         }
 
         public override int GetHashCode()
