@@ -46,7 +46,7 @@ namespace Tests
             Assert.Equal((MinionState.APPROVED, "ws-2"), (minions["new"].Connected.Data.State, minions["new"].Workspace));
             Assert.Equal((MinionState.APPROVED, "ws-2"), (minions["gone"].Connected.Data.State, minions["gone"].Workspace));
             Assert.Equal((MinionState.CONNECTED, "ws-1"), (minions["connected"].Connected.Data.State, minions["connected"].Workspace));
-            Assert.Equal(new[] { "new", "connected", "gone" }, updates);
+            Assert.Equal(new[] { "new", "gone" }, updates);
         }
 
         [Fact]

@@ -26,9 +26,9 @@ namespace Tests
             }),
         };
 
-        private async Task AddSystems()
+        private async Task AddSystems(params (string, string, string)[] more)
         {
-            foreach (var (id, workspace, version) in new[] { ("m1", "ws-1", "10.0"), ("m2", "ws-1", "9.1"), ("m3", "ws-2", "11.0") })
+            foreach (var (id, workspace, version) in new[] { ("m1", "ws-1", "10.0"), ("m2", "ws-1", "9.1"), ("m3", "ws-2", "11.0") }.Concat(more))
             {
                 await Minions.AddMinion(Store.Minion(id, workspace));
                 await Minions.UpdateMinionData(Store.Org, id,
@@ -67,14 +67,16 @@ namespace Tests
         [Fact]
         public async Task ComparesPackageVersionsByVersionGroups()
         {
-            await AddSystems();
+            await AddSystems(("m4", "ws-1", "12"), ("m5", "ws-1", "9.20261214003520"));
             var allPackages = new[] { new AuthPolicy(new[] { new AuthStatement(new[] { "system:*" }, new[] { "*" }, "*") }) };
 
             var newer = await Minions.QueryMinions(Store.Org, allPackages, new Query { Filter = "string(Packages.Data[\"ni-foo\"][\"version\"]) >= \"10.0\"", Projection = "Id", OrderBy = "Id" });
-            var older = await Minions.QueryMinions(Store.Org, allPackages, new Query { Filter = "string(Packages.Data[\"ni-foo\"][\"version\"]) < \"10.0\"", Projection = "Id" });
+            var older = await Minions.QueryMinions(Store.Org, allPackages, new Query { Filter = "string(Packages.Data[\"ni-foo\"][\"version\"]) < \"10.0\"", Projection = "Id", OrderBy = "Id" });
+            var notNewer = await Minions.QueryMinions(Store.Org, allPackages, new Query { Filter = "string(Packages.Data[\"ni-foo\"][\"version\"]) <= \"10.0\"", Projection = "Id", OrderBy = "Id" });
 
-            Assert.Equal(new object[] { "m1", "m3" }, newer);
-            Assert.Equal(new object[] { "m2" }, older);
+            Assert.Equal(new object[] { "m1", "m3", "m4" }, newer);
+            Assert.Equal(new object[] { "m2", "m5" }, older);
+            Assert.Equal(new object[] { "m1", "m2", "m5" }, notNewer);
         }
 
         [Fact]

@@ -217,6 +217,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
                 Status = status,
                 Internals = new MinionInternalProperties()
             }).AsEnumerable();
+            var skipped = new List<string>();
 
             try
             {
@@ -236,14 +237,17 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
                     // On a duplicate key the existing record is re-approved only when it is not in
                     // any connected state, so a live connection is never reset to APPROVED; the
                     // update also moves it to the given workspace and org.
-                    await _provider.Update(
+                    if (await _provider.Update(
                         minion => minion.OrgId == duplicated.OrgId && minion.Id == duplicated.Id && minion.Connected != null && minion.Connected.Data.State != MinionState.CONNECTED_REFRESH_FAILED && minion.Connected.Data.State != MinionState.CONNECTED_REFRESH_PENDING && minion.Connected.Data.State != MinionState.CONNECTED,
-                        changes);
+                        changes) == 0)
+                    {
+                        skipped.Add(duplicated.Id);
+                    }
                 }
             }
-            // Events fire for every requested minion, including duplicates whose update was
-            // skipped, and always report the APPROVED state.
-            foreach (var minion in minions)
+            // Events fire for every requested minion except duplicates whose update was skipped,
+            // and report the APPROVED state.
+            foreach (var minion in minions.Where(minion => !skipped.Contains(minion.Id)))
             {
                 await OnMinionUpdated(minion.Id, minion.OrgId, minion.Connected.Data.State, new List<UpdatableMinionProperty> { UpdatableMinionProperty.State });
             }
@@ -361,7 +365,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
             }
             if (grains != null && grains.Items != null)
             {
-                changes.AddRange(await MinionGrainsUpdater(minionId, grains, timestamp));
+                changes.AddRange(await MinionGrainsUpdater(orgId, minionId, grains, timestamp));
                 updatedFields.Add(UpdatableMinionProperty.Grains);
             }
             if (packages != null)
@@ -423,14 +427,14 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
             return changes;
         }
 
-        private async Task<Changes<MinionEntry>> MinionGrainsUpdater(string minionId, DictionaryPropertyUpdater grains, DateTime timestamp)
+        private async Task<Changes<MinionEntry>> MinionGrainsUpdater(string orgId, string minionId, DictionaryPropertyUpdater grains, DateTime timestamp)
         {
             switch (grains.UpdateOptions)
             {
                 case PropertiesUpdateOption.Override:
                     // Override replaces the whole grains property; Update sets each key
                     // individually and keeps keys that were not sent.
-                    return await OverrideMinionGrainsWorker(minionId, grains.Items, timestamp);
+                    return await OverrideMinionGrainsWorker(orgId, minionId, grains.Items, timestamp);
                 case PropertiesUpdateOption.Update:
                     return UpdateMinionGrainsWorker(grains.Items, timestamp);
                 default:
@@ -455,7 +459,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
             return changes;
         }
 
-        private async Task<Changes<MinionEntry>> OverrideMinionGrainsWorker(string minionId, Dictionary<string, object>? grains, DateTime timestamp)
+        private async Task<Changes<MinionEntry>> OverrideMinionGrainsWorker(string orgId, string minionId, Dictionary<string, object>? grains, DateTime timestamp)
         {
             var changes = new Changes<MinionEntry>();
             if (grains != null)
@@ -466,9 +470,8 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
                     LastUpdatedTimestamp = timestamp,
                 });
 
-                // This alias lookup matches by id only, not by org.
                 var aliases = await _provider.Get(
-                    minion => minion.Id == minionId,
+                    minion => minion.OrgId == orgId && minion.Id == minionId,
                     projection: minion => minion.Alias);
                 var alias = aliases.FirstOrDefault();
 
@@ -694,7 +697,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
             // A healthy minion is connected or refresh-pending and was seen within the healthy
             // period; refresh-failed does not count.
             return _provider.Get(
-                minion => minion.OrgId == orgId && (minion.Connected.Data.State == MinionState.CONNECTED_REFRESH_PENDING || minion.Connected.Data.State == MinionState.CONNECTED) && minion.Connected.LastPresentTimestamp > DateTime.Now.Subtract(MinionConnectionConstants.MinionHealthyPeriod) && minionIds.Contains(minion.Id),
+                minion => minion.OrgId == orgId && (minion.Connected.Data.State == MinionState.CONNECTED_REFRESH_PENDING || minion.Connected.Data.State == MinionState.CONNECTED) && minion.Connected.LastPresentTimestamp > stamp.Subtract(MinionConnectionConstants.MinionHealthyPeriod) && minionIds.Contains(minion.Id),
                 projection: minion => minion.Id);
         }
 

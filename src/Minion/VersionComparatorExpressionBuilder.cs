@@ -206,9 +206,9 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
                     BuildOrEqualsIterativeComparatorExpression(orEqualOperatorFactoryMethod, strictOperatorFactoryMethod, packageVersionGroupsAccessor, versionGroupsDecomposition) :
                     BuildStrictIterativeComparatorExpression(orEqualOperatorFactoryMethod, strictOperatorFactoryMethod, packageVersionGroupsAccessor, versionGroupsDecomposition);
 
-                // If the stored version ends before index i, it is a prefix of the requested one
-                // and is treated as smaller, so the result is true only for less-than operations.
-                ifStatements.Add(BuildCheckForArrayLength(packageVersionGroupsAccessor, i, lessThanOrEqualComparison, Expression.Constant(isLessThanOperation)));
+                // If the stored version ends before index i, it is smaller when its groups do not
+                // pass the requested ones, so the result can be true only for less-than operations.
+                ifStatements.Add(BuildCheckForArrayLength(packageVersionGroupsAccessor, i, lessThanOrEqualComparison, BuildShorterVersionExpression(orEqualOperatorFactoryMethod, strictOperatorFactoryMethod, packageVersionGroupsAccessor, versionGroups, i, isLessThanOperation)));
             }
 
             return ChainExpressionsWithOrElse(ifStatements);
@@ -254,10 +254,27 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
                 var versionGroupsDecomposition = versionGroups.Take(i + 1).ToList();
                 var lessThanComparison = BuildStrictIterativeComparatorExpression(orEqualOperatorFactoryMethod, strictOperatorFactoryMethod, packageVersionGroupsAccessor, versionGroupsDecomposition);
 
-                ifStatements.Add(BuildCheckForArrayLength(packageVersionGroupsAccessor, i, lessThanComparison, Expression.Constant(isLessThanOperation)));
+                ifStatements.Add(BuildCheckForArrayLength(packageVersionGroupsAccessor, i, lessThanComparison, BuildShorterVersionExpression(orEqualOperatorFactoryMethod, strictOperatorFactoryMethod, packageVersionGroupsAccessor, versionGroups, i, isLessThanOperation)));
             }
 
             return ChainExpressionsWithOrElse(ifStatements);
+        }
+
+        /// <summary>
+        /// Builds the check for a stored version with exactly <paramref name="length"/> groups: for less-than operations it is
+        /// smaller when each of its groups ties with or is below the requested group at the same index; otherwise it never matches.
+        /// </summary>
+        private Expression BuildShorterVersionExpression(Func<Expression, Expression, BinaryExpression> orEqualOperatorFactoryMethod, Func<Expression, Expression, BinaryExpression> strictOperatorFactoryMethod, Expression packageVersionGroupsAccessor, List<VersionGroup> versionGroups, int length, bool isLessThanOperation)
+        {
+            if (!isLessThanOperation)
+            {
+                return Expression.Constant(false);
+            }
+
+            // The length test comes first, so the groups are read only where they are stored.
+            return Expression.AndAlso(
+                Expression.Equal(Expression.ArrayLength(packageVersionGroupsAccessor), Expression.Constant(length)),
+                BuildOrEqualsIterativeComparatorExpression(orEqualOperatorFactoryMethod, strictOperatorFactoryMethod, packageVersionGroupsAccessor, versionGroups.Take(length).ToList()));
         }
 
         /// <summary>

@@ -216,7 +216,8 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
 
             var firstArgumentAsUnary = methodCallExpression.Arguments[0] as UnaryExpression;
             var compareMethodCallExpression = firstArgumentAsUnary.Operand as MethodCallExpression;
-            if (compareMethodCallExpression.Arguments.Count != 1 ||
+            if (compareMethodCallExpression == null ||
+                compareMethodCallExpression.Arguments.Count != 1 ||
                 compareMethodCallExpression.Arguments[0].NodeType != ExpressionType.Constant ||
                 compareMethodCallExpression.Object.NodeType != ExpressionType.Call)
             {

@@ -33,8 +33,8 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
         private static string RemoveEpochIfPresent(string version)
         {
             // Only a numeric prefix before the first colon counts as epoch, and it is dropped;
-            // "2:1.0" becomes "1.0", while text after a second colon is dropped too.
-            string[] split = version.Split(':');
+            // "2:1.0" becomes "1.0", and text after a second colon is kept.
+            string[] split = version.Split(':', 2);
             return (split.Length > 1 && int.TryParse(split[0], out int _)) ? split[1] : version;
         }
 
@@ -65,8 +65,8 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
                 remainingVersion = version.Substring(currentVersionGroupLength);
             }
 
-            // A digit run too long for int makes int.Parse throw an OverflowException.
-            int digitGroup = digitPrefix.Length > 0 ? int.Parse(digitString) : -1;
+            // A digit run too long for int, such as a date-time stamp, counts as int.MaxValue.
+            int digitGroup = digitPrefix.Length > 0 ? (int.TryParse(digitString, out int parsed) ? parsed : int.MaxValue) : -1;
             return new VersionGroup() { NonDigitGroup = alphaPrefix, DigitGroup = digitGroup };
         }
     }
