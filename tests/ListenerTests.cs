@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
+using NationalInstruments.SystemLink.Auth;
 using NationalInstruments.SystemsManagementService.Infrastructure.Events;
 using NationalInstruments.SystemsManagementService.Infrastructure.Salt;
 using Xunit;
@@ -70,12 +71,9 @@ namespace Tests
 
         private static string[] Expected => Events.Where(e => e.Raised != null).Select(e => e.Raised).OrderBy(e => e).ToArray();
 
-        [Fact]
-        public async Task StreamListenerRaisesEachEventAndReconnects()
+        private async Task Listen(SSESaltListener listener)
         {
-            using var listener = new SSESaltListener(_server.SaltSettings(), new RecordingLogger(), _salt, StubServer.UserServices(), new TestSettings());
             Record(listener);
-
             await listener.ListenForEvents();
             await StubServer.Eventually(() => _raised.Contains("connected"));
             await StubServer.Eventually(() =>
@@ -84,6 +82,13 @@ namespace Tests
                 _server.Post("stub/events", "{\"tag\":\"nisysmgmt/status/update/probe\",\"data\":{\"id\":\"probe\",\"data\":{\"data\":{\"cpu\":0}}}}").Wait();
                 return _raised.Contains("status probe 0");
             });
+        }
+
+        [Fact]
+        public async Task StreamListenerRaisesEachEventAndReconnects()
+        {
+            using var listener = new SSESaltListener(_server.SaltSettings(), new RecordingLogger(), _salt, StubServer.UserServices(), new TestSettings());
+            await Listen(listener);
             await PublishAll();
 
             await StubServer.Eventually(() => Expected.All(_raised.Contains));
@@ -95,12 +100,43 @@ namespace Tests
         }
 
         [Fact]
+        public async Task StreamListenerLogsAReconnectThatFails()
+        {
+            var logger = new RecordingLogger();
+            using var listener = new SSESaltListener(_server.SaltSettings(), logger, _salt, new OrgLookupFailingAfterFirst(), new TestSettings());
+            await Listen(listener);
+
+            await _server.Post("stub/disconnect", "{}");
+
+            await StubServer.Eventually(() => logger.Errors.Any(e => e.Contains("no org")));
+            Assert.False(listener.IsConnected);
+        }
+
+        /// <summary>
+        /// The user services, which fail every org lookup after the first.
+        /// </summary>
+        private class OrgLookupFailingAfterFirst : IUserServicesClient
+        {
+            private readonly IUserServicesClient _services = StubServer.UserServices();
+            private int _lookups;
+
+            public Task<OrgResponse> GetSystemLinkOrgAsync(string apiKey) =>
+                ++_lookups == 1 ? _services.GetSystemLinkOrgAsync(apiKey) : throw new InvalidOperationException("no org");
+
+            public Task<ListWorkspacesResponse> ListWorkspacesAsync(string apiKey) => _services.ListWorkspacesAsync(apiKey);
+
+            public Task<SessionKeyResponse> CreateSessionKeyAsync(string apiKey, CreateSessionKeyRequest request) => _services.CreateSessionKeyAsync(apiKey, request);
+        }
+
+        [Fact]
         public async Task EventsServiceListenerRaisesAcknowledgesAndKeepsBadEvents()
         {
             var logger = new RecordingLogger();
             var events = new EventsServiceClient(new HttpClient(), logger, _server.Address);
             using var listener = new EventsSaltListener(_salt, events, StubServer.UserServices(), new TestSettings(), logger);
             Record(listener);
+            // Handling outlasts the polling interval.
+            listener.StatusChanged += (s, e) => Task.Delay(300);
             await events.RetrieveEvents(Store.Org, "key", 1000).ContinueWith(async read =>
             {
                 foreach (var old in read.Result.Events)
@@ -114,9 +150,9 @@ namespace Tests
             await listener.ListenForEvents();
 
             Assert.Contains("connected", _raised);
-            // An event may be handled again when a poll comes before its acknowledgement.
             await StubServer.Eventually(() => Expected.All(_raised.Contains));
-            Assert.Equal(Expected, _raised.Where(r => r != "connected").Distinct().OrderBy(r => r));
+            await Task.Delay(500);
+            Assert.Equal(Expected, _raised.Where(r => r != "connected").OrderBy(r => r));
             await StubServer.Eventually(() => !logger.Errors.IsEmpty);
             await StubServer.Eventually(() => events.RetrieveEvents(Store.Org, "key", 100).Result.Events.Count() == 1);
             Assert.Equal("{\"orgId\":\"org-1\"}", (await events.RetrieveEvents(Store.Org, "key", 100)).Events.Single().Data);

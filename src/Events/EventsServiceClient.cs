@@ -56,7 +56,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Events
                 var request = new AcknowledgeEventRequest(eventId);
                 // Body is {"id":"<eventId>"}.
                 var jsonBody = Serialize(request);
-                var response = await PostAsync(AcknowledgeEventRoute, orgId, apiKey, jsonBody).ConfigureAwait(false);
+                using var response = await PostAsync(AcknowledgeEventRoute, orgId, apiKey, jsonBody).ConfigureAwait(false);
                 // Failures, including a non-success status after retries, are only logged. Callers
                 // cannot tell whether the event was acknowledged.
                 response.EnsureSuccessStatusCode();
@@ -80,9 +80,9 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Events
             {
                 var request = new RetrieveEventsRequest(count);
                 var jsonBody = Serialize(request);
-                var response = await PostAsync(RetrieveEventsRoute, orgId, apiKey, jsonBody).ConfigureAwait(false);
-                // The status code is not checked, so an error body reaches the deserializer and
-                // usually results in null.
+                using var response = await PostAsync(RetrieveEventsRoute, orgId, apiKey, jsonBody).ConfigureAwait(false);
+                // A non-success status after retries is logged below and gives null.
+                response.EnsureSuccessStatusCode();
                 var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 return Deserialize<RetrieveEventsResponse>(body);
             }

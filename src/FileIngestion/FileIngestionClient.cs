@@ -76,16 +76,16 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.FileIngest
             {
                 // Retries up to 5 times on the policy's terms. The request is built inside the
                 // delegate because an HttpRequestMessage cannot be sent twice.
-                var response = await _httpResiliencePolicies.GetWaitAndRetryPolicy(5, uploadUri, _logger).ExecuteAsync(async () =>
+                using var response = await _httpResiliencePolicies.GetWaitAndRetryPolicy(5, uploadUri, _logger).ExecuteAsync(async () =>
                 {
-                    var requestMessage = CreateRequestMessage(uploadUri, orgId, apiKey, data);
+                    using var requestMessage = CreateRequestMessage(uploadUri, orgId, apiKey, data);
                     return await _client.SendAsync(requestMessage);
                 }).ConfigureAwait(false);
 
                 // A non-success status after retries yields null rather than an exception.
                 return await GetResultFromResponse(response).ConfigureAwait(false);
             }
-            catch (Exception e) when (e is HttpRequestException || e is InvalidOperationException || e is TaskCanceledException)
+            catch (Exception e) when (e is HttpRequestException || e is InvalidOperationException || e is TaskCanceledException || e is JsonException)
             {
                 _logger.LogError($"UploadFile failed with exception: {e}");
                 // Callers must treat null as a failed upload.
@@ -131,11 +131,13 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.FileIngest
         private async Task<string> GetIdFromResponse(HttpResponseMessage response)
         {
             var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-            // Expects a flat JSON object of string values. A non-string value makes
-            // deserialization throw, and that error is not caught by UploadFile.
+            // Expects a flat JSON object of string values. A body that is not one makes
+            // deserialization throw, and UploadFile logs that and returns null.
             var deserializedResponse = JsonSerializer.Deserialize<IReadOnlyDictionary<string, string>>(body);
-            // A missing "uri" key returns null, which looks the same as a failed upload.
-            deserializedResponse.TryGetValue("uri", out var fileUri);
+            // A null body or a missing "uri" key returns null, which looks the same as a failed
+            // upload.
+            string fileUri = null;
+            deserializedResponse?.TryGetValue("uri", out fileUri);
             return fileUri;
         }
     }

@@ -41,6 +41,11 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
 
         private bool _isConnected = false;
 
+        /// <summary>
+        /// 1 while a retrieval runs, so that timer ticks in the meantime start no other one.
+        /// </summary>
+        private int _isRetrievingEvents;
+
         private readonly ILogger _logger;
 
         public override bool IsConnected => _isConnected;
@@ -86,13 +91,13 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
 
             try
             {
-                var result = await _httpClient.GetAsync(new Uri(saltApiUrl));
+                using var result = await _httpClient.GetAsync(new Uri(saltApiUrl));
 
                 if (result.IsSuccessStatusCode)
                 {
-                    if (!_isConnected)
+                    // Only the check that flips the flag raises the event, also when checks overlap.
+                    if (!System.Threading.Interlocked.Exchange(ref _isConnected, true))
                     {
-                        _isConnected = true;
                         await OnSaltApiConnected();
                         _logger.LogInfo("[EventsSaltListener] Connected to salt master.");
                     }
@@ -139,9 +144,32 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
             Task.Run(CheckSaltApiConnection);
         }
 
+        /// <summary>
+        /// A tick is skipped while the previous retrieval still runs, so a batch that is not yet
+        /// acknowledged is not fetched and handled again. A failed retrieval is logged.
+        /// </summary>
         private void OnRetrieveEventsTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            Task.Run(RetrieveEvents);
+            if (System.Threading.Interlocked.CompareExchange(ref _isRetrievingEvents, 1, 0) != 0)
+            {
+                return;
+            }
+
+            Task.Run(async () =>
+            {
+                try
+                {
+                    await RetrieveEvents();
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError($"[EventsSaltListener] Error while retrieving events: '{ex}'");
+                }
+                finally
+                {
+                    System.Threading.Interlocked.Exchange(ref _isRetrievingEvents, 0);
+                }
+            });
         }
 
         /// <summary>
@@ -156,10 +184,9 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
             if (eventsResponse != null && eventsResponse.Events != null)
             {
                 _logger.LogInfo($"Retrieved events count: {eventsResponse.Events.Count()}");
-                // Async lambdas become async void here, so ForEach returns at each handler's first
-                // await; the done message can log before handling finishes, and errors after that
-                // point are not observed here.
-                Parallel.ForEach(eventsResponse.Events, async @event =>
+                // The events are handled concurrently, and the retrieval ends only when every one
+                // is handled and acknowledged.
+                await Task.WhenAll(eventsResponse.Events.Select(async @event =>
                 {
                     string tag = null;
                     try
@@ -178,7 +205,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
                         _logger.LogError(
                             $"Error while handling message with tag '{tag}' from events service: '{ex}'");
                     }
-                });
+                }));
                 _logger.LogInfo($"Done handling retrieved events");
             }
         }

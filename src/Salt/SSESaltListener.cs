@@ -43,7 +43,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
             await base.ListenForEvents();
             var retryPolicy = GetConnectRetryPolicy(_settings, _logger);
             // Retries forever, but only on HttpRequestException; any other failure ends the
-            // attempt and escapes to the caller, or from Reconnect into an async void.
+            // attempt and escapes to the caller, or is logged by Reconnect.
             await retryPolicy.ExecuteAsync(() => TryConnect());
         }
 
@@ -70,6 +70,12 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
             // A fresh token is fetched on every connect because it is carried in the stream URL
             // query string.
             var eventsUrl = await GetSaltApiSseEventsUrl();
+            // A listener disposed while the token was fetched opens no new stream.
+            if (Disposed)
+            {
+                return;
+            }
+
             // The old reader is disposed before the new one is created so only one stream ever
             // delivers messages.
             DisposeSSEClient();
@@ -89,8 +95,8 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
         }
 
         /// <summary>
-        /// Async void because it is an event handler, so exceptions here are not observed by any
-        /// caller. It also re-runs the org lookup from the base before reconnecting.
+        /// Async void because it is an event handler, so a failed reconnect is logged here, as no
+        /// caller observes it. It also re-runs the org lookup from the base before reconnecting.
         /// </summary>
         private async void Reconnect(object sender, DisconnectEventArgs args)
         {
@@ -99,14 +105,21 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
             if (Disposed)
             {
                 _logger.LogInfo($"[SaltClient] Disconnected from salt master");
-                _logger.LogDebug($"[{nameof(SaltClient)}] Disconnection error: ${args.Exception}");
+                _logger.LogDebug($"[{nameof(SaltClient)}] Disconnection error: {args.Exception}");
                 return;
             }
 
             _logger.LogInfo($"[SaltClient] Disconnected from salt master. Reconnecting...");
-            _logger.LogDebug($"[{nameof(SaltClient)}] Disconnection error: ${args.Exception}");
+            _logger.LogDebug($"[{nameof(SaltClient)}] Disconnection error: {args.Exception}");
             _isConnected = false;
-            await ListenForEvents();
+            try
+            {
+                await ListenForEvents();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError($"[SSESaltListener] Reconnecting to salt master failed: '{ex}'");
+            }
         }
 
         private void MessageReceived(object sender, EventSourceMessageEventArgs args)
