@@ -47,8 +47,8 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
                     return BuildNotEqualsComparatorExpression(getter, groups);
                 case ExpressionType.LessThan:
                     // Less-than passes the "or equal" factory for leading groups and the strict
-                    // one for the deciding group; the flag makes a shorter stored version count as
-                    // older.
+                    // one for the deciding group; the flag lets a shorter stored version whose groups
+                    // do not pass the requested ones count as older.
                     return BuildStrictComparatorExpression(Expression.LessThanOrEqual, Expression.LessThan, getter, groups, isLessThanOperation: true);
                 case ExpressionType.GreaterThan:
                     return BuildStrictComparatorExpression(Expression.GreaterThanOrEqual, Expression.GreaterThan, getter, groups, isLessThanOperation: false);
