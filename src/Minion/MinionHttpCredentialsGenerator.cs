@@ -136,7 +136,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
             // A null, empty or whitespace workspace falls back to the default workspace.
             if (workspace is null || string.IsNullOrWhiteSpace(workspace))
             {
-                workspace = await GetDefaultWorkspace(workspace, sessionKey);
+                workspace = await GetDefaultWorkspace(sessionKey);
             }
 
             var apiKey = await GenerateApiKey(sessionKey, orgId, workspace, apiKeyName);
@@ -157,7 +157,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
             return "#!json\r\n" + JsonUtilities.Serialize(httpCredentials);
         }
 
-        private async Task<string> GetDefaultWorkspace(string workspace, string sessionKey)
+        private async Task<string> GetDefaultWorkspace(string sessionKey)
         {
             var allWorkspaces = await _userServicesClient.ListWorkspacesAsync(sessionKey);
             // Throws if more than one workspace is marked default.
@@ -167,8 +167,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
                 throw new SkylineRuntimeException("Unable to generate HTTP credentials. Workspace is not specified and unable to get default workspace.");
             }
 
-            workspace = defaultWorkspace.Id;
-            return workspace;
+            return defaultWorkspace.Id;
         }
 
         private async Task<string> GetSessionKey(string orgId)

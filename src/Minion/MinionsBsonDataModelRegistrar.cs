@@ -37,8 +37,8 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
                     // Timestamps are stored as BSON DateTime and come back as Local kind rather
                     // than the driver's default of UTC, so code comparing them with DateTime.Now
                     // sees matching kinds.
-                    cm.GetMemberMap(minion => minion.CreatedTimestamp).SetSerializer(new DateTimeSerializer(DateTimeKind.Local, MongoDB.Bson.BsonType.DateTime));
-                    cm.GetMemberMap(minion => minion.LastUpdatedTimestamp).SetSerializer(new DateTimeSerializer(DateTimeKind.Local, MongoDB.Bson.BsonType.DateTime));
+                    cm.GetMemberMap(minion => minion.CreatedTimestamp).SetSerializer(new DateTimeSerializer(DateTimeKind.Local, BsonType.DateTime));
+                    cm.GetMemberMap(minion => minion.LastUpdatedTimestamp).SetSerializer(new DateTimeSerializer(DateTimeKind.Local, BsonType.DateTime));
                     // Marking the root class makes the driver write a discriminator on each stored
                     // entry, and queries on MinionEntry then filter on it.
                     cm.SetIsRootClass(true);
@@ -49,7 +49,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
                 BsonClassMap.RegisterClassMap<MinionBaseTimestampProperty>(cm =>
                 {
                     cm.MapProperty(property => property.LastUpdatedTimestamp).SetElementName("last_updated_timestamp");
-                    cm.GetMemberMap(property => property.LastUpdatedTimestamp).SetSerializer(new DateTimeSerializer(DateTimeKind.Local, MongoDB.Bson.BsonType.DateTime));
+                    cm.GetMemberMap(property => property.LastUpdatedTimestamp).SetSerializer(new DateTimeSerializer(DateTimeKind.Local, BsonType.DateTime));
                 });
 
                 BsonClassMap.RegisterClassMap<MinionActivation>(cm =>
@@ -68,7 +68,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
                 {
                     cm.MapProperty(connection => connection.Data).SetElementName("data");
                     cm.MapProperty(connection => connection.LastPresentTimestamp).SetElementName("last_present_timestamp");
-                    cm.GetMemberMap(property => property.LastPresentTimestamp).SetSerializer(new DateTimeSerializer(DateTimeKind.Local, MongoDB.Bson.BsonType.DateTime));
+                    cm.GetMemberMap(property => property.LastPresentTimestamp).SetSerializer(new DateTimeSerializer(DateTimeKind.Local, BsonType.DateTime));
                 });
 
                 BsonClassMap.RegisterClassMap<MinionConnectionData>(cm =>
@@ -79,25 +79,25 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
                     cm.GetMemberMap(connection => connection.State).SetSerializer(new EnumSerializer<MinionState>());
                 });
 
-            BsonClassMap.RegisterClassMap<MinionDictionaryDataProperty>(cm =>
-            {
-                cm.MapProperty(property => property.Data).SetElementName("data");
-            });
-
-            BsonClassMap.RegisterClassMap<MinionPackagesDataProperty>(cm =>
-            {
-                cm.MapProperty(property => property.Data).SetElementName("data");
-                cm.MapProperty(property => property.PackageVersions).SetElementName("packageVersions");
-                // PackageVersions goes through a custom serializer, so its stored layout is fixed
-                // by PackageVersionsSerializer, not by the class map.
-                cm.GetMemberMap(property => property.PackageVersions).SetSerializer(new PackageVersionsSerializer());
-            });
-
-            BsonClassMap.RegisterClassMap<MinionObjectListDataProperty>(cm =>
+                BsonClassMap.RegisterClassMap<MinionDictionaryDataProperty>(cm =>
                 {
                     cm.MapProperty(property => property.Data).SetElementName("data");
                 });
-                
+
+                BsonClassMap.RegisterClassMap<MinionPackagesDataProperty>(cm =>
+                {
+                    cm.MapProperty(property => property.Data).SetElementName("data");
+                    cm.MapProperty(property => property.PackageVersions).SetElementName("packageVersions");
+                    // PackageVersions goes through a custom serializer, so its stored layout is fixed
+                    // by PackageVersionsSerializer, not by the class map.
+                    cm.GetMemberMap(property => property.PackageVersions).SetSerializer(new PackageVersionsSerializer());
+                });
+
+                BsonClassMap.RegisterClassMap<MinionObjectListDataProperty>(cm =>
+                {
+                    cm.MapProperty(property => property.Data).SetElementName("data");
+                });
+
                 BsonClassMap.RegisterClassMap<MinionProperties>(cm =>
                 {
                     cm.MapProperty(properties => properties.Data).SetElementName("data");
@@ -125,20 +125,19 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
                     cm.MapProperty(property => property.UriIsOverridden);
                 });
 
-               // The provider is registered globally and affects every string-keyed dictionary the
-               // driver serializes after this, not just minion data. Since it sits inside the
-               // guard, it is added only once.
-               BsonSerializer.RegisterSerializationProvider(new StringKeyedDictionarySerializerProvider());
+                // The provider is registered globally and affects every string-keyed dictionary the
+                // driver serializes after this, not just minion data. Since it sits inside the
+                // guard, it is added only once.
+                BsonSerializer.RegisterSerializationProvider(new StringKeyedDictionarySerializerProvider());
 
-            // VersionGroup keeps its C# member names as element names, just like the internal
-            // settings above.
-            BsonClassMap.RegisterClassMap<VersionGroup>(cm => 
-            { 
-                cm.MapProperty(properties => properties.DigitGroup); 
-                cm.MapProperty(properties => properties.NonDigitGroup); 
-            });
+                // VersionGroup keeps its C# member names as element names, just like the internal
+                // settings above.
+                BsonClassMap.RegisterClassMap<VersionGroup>(cm =>
+                {
+                    cm.MapProperty(properties => properties.DigitGroup);
+                    cm.MapProperty(properties => properties.NonDigitGroup);
+                });
             }
-
         }
     }
 }

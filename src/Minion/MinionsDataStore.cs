@@ -135,37 +135,37 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
             var canAccessNotConfigured = new List<string>();
             var canAccessAtLeastOneMember = new List<string>();
 
-            foreach (var rscRead in minionResourceIds)
+            foreach (var minionResourceId in minionResourceIds)
             {
                 bool canAccessAtLeastOne = false;
-                if (PolicyEvaluator.IsAllowed(rscRead, AuthorizationActions.ManagedSystem.ReadGrains, policies))
+                if (PolicyEvaluator.IsAllowed(minionResourceId, AuthorizationActions.ManagedSystem.ReadGrains, policies))
                 {
-                    canAccessGrains.Add(rscRead.Resource);
+                    canAccessGrains.Add(minionResourceId.Resource);
                     canAccessAtLeastOne = true;
                 }
-                if (PolicyEvaluator.IsAllowed(rscRead, AuthorizationActions.ManagedSystem.ReadFeeds, policies))
+                if (PolicyEvaluator.IsAllowed(minionResourceId, AuthorizationActions.ManagedSystem.ReadFeeds, policies))
                 {
-                    canAccessFeeds.Add(rscRead.Resource);
+                    canAccessFeeds.Add(minionResourceId.Resource);
                     canAccessAtLeastOne = true;
                 }
-                if (PolicyEvaluator.IsAllowed(rscRead, AuthorizationActions.ManagedSystem.ReadPackages, policies))
+                if (PolicyEvaluator.IsAllowed(minionResourceId, AuthorizationActions.ManagedSystem.ReadPackages, policies))
                 {
-                    canAccessPackages.Add(rscRead.Resource);
+                    canAccessPackages.Add(minionResourceId.Resource);
                     canAccessAtLeastOne = true;
                 }
-                if (PolicyEvaluator.IsAllowed(rscRead, AuthorizationActions.ManagedSystem.ReadSysApi, policies))
+                if (PolicyEvaluator.IsAllowed(minionResourceId, AuthorizationActions.ManagedSystem.ReadSysApi, policies))
                 {
-                    canAccessSysApi.Add(rscRead.Resource);
+                    canAccessSysApi.Add(minionResourceId.Resource);
                     canAccessAtLeastOne = true;
                 }
-                if (PolicyEvaluator.IsAllowed(rscRead, AuthorizationActions.ManagedSystem.ReadMetadata, policies))
+                if (PolicyEvaluator.IsAllowed(minionResourceId, AuthorizationActions.ManagedSystem.ReadMetadata, policies))
                 {
-                    canAccessNotConfigured.Add(rscRead.Resource);
+                    canAccessNotConfigured.Add(minionResourceId.Resource);
                     canAccessAtLeastOne = true;
                 }
                 if (canAccessAtLeastOne)
                 {
-                    canAccessAtLeastOneMember.Add(rscRead.Resource);
+                    canAccessAtLeastOneMember.Add(minionResourceId.Resource);
                 }
             }
 
@@ -298,14 +298,14 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
         {
             // Counts are limited to minions whose metadata the policies let the caller read.
             var readMetadataFilterPattern = PolicyEvaluator.GetResourcePattern(AuthorizationActions.ManagedSystem.ReadMetadata, policies);
-            var filterExpression = PolicyEvaluator.ToLambda<MinionEntry>(t => t.Id, u => u.Workspace, readMetadataFilterPattern);
+            var filterExpression = PolicyEvaluator.ToLambda<MinionEntry>(minion => minion.Id, minion => minion.Workspace, readMetadataFilterPattern);
             return _provider.Count(filterExpression.And(minion => minion.OrgId == orgId && (minion.Connected.Data.State == MinionState.CONNECTED_REFRESH_FAILED || minion.Connected.Data.State == MinionState.CONNECTED_REFRESH_PENDING || minion.Connected.Data.State == MinionState.CONNECTED)));
         }
 
         public async Task<long> GetDisconnectedMinionsCount(string orgId, IEnumerable<AuthPolicy> policies)
         {
             var readMetadataFilterPattern = PolicyEvaluator.GetResourcePattern(AuthorizationActions.ManagedSystem.ReadMetadata, policies);
-            var filterExpression = PolicyEvaluator.ToLambda<MinionEntry>(t => t.Id, u => u.Workspace, readMetadataFilterPattern);
+            var filterExpression = PolicyEvaluator.ToLambda<MinionEntry>(minion => minion.Id, minion => minion.Workspace, readMetadataFilterPattern);
             return await _provider.Count(
                 filterExpression.And(
                     minion => minion.OrgId == orgId
@@ -495,26 +495,26 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
 
         public async Task<string> GetMinionBootTime(string orgId, string minionId)
         {
-            var result = await this.GetMinionGrain(orgId, minionId, "boottime");
+            var result = await GetMinionGrain(orgId, minionId, MinionMetadataConstants.MinionBootTimeGrainKey);
             return result.ToString()!;
         }
 
         public async Task<long> GetMinionProcessId(string orgId, string minionId)
         {
-            var result = await this.GetMinionGrain(orgId, minionId, "pid");
+            var result = await GetMinionGrain(orgId, minionId, MinionMetadataConstants.MinionProcessIdGrainKey);
             // The stored pid must already be a boxed long, or the cast throws.
             return (long)result;
         }
 
         public async Task<string> GetSystemImageInstalledTime(string orgId, string minionId, string defaultValue)
         {
-            var result = await this.GetMinionGrain(orgId, minionId, "nilrt_system_image_installed_time", defaultValue);
+            var result = await GetMinionGrain(orgId, minionId, MinionMetadataConstants.MinionSystemImageInstalledTimeGrainKey, defaultValue);
             return result.ToString()!;
         }
 
         public async Task<object> GetMinionNetworkSettings(string orgId, string minionId)
         {
-            return await this.GetMinionGrain(orgId, minionId, "network_settings");
+            return await GetMinionGrain(orgId, minionId, MinionMetadataConstants.NetworkSettingsGrainKey);
         }
 
         public async Task<long> UpdateMinionGrains(string orgId, string minionId, Dictionary<string, object> grains)
@@ -557,18 +557,18 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
 
         private async Task<object> GetMinionGrain(string orgId, string minionId, string grainKey)
         {
-            var info = await this.GetMinionGrainHelper(orgId, minionId, grainKey);
+            var info = await GetMinionGrainHelper(orgId, minionId, grainKey);
             // A missing grain, or a missing minion, surfaces as KeyNotFoundException.
             return info switch
             {
-                null => throw new System.Collections.Generic.KeyNotFoundException(),
+                null => throw new KeyNotFoundException(),
                 _ => info,
             };
         }
 
         private async Task<object> GetMinionGrain(string orgId, string minionId, string grainKey, string defaultValue)
         {
-            var info = await this.GetMinionGrainHelper(orgId, minionId, grainKey);
+            var info = await GetMinionGrainHelper(orgId, minionId, grainKey);
             // A missing grain yields the supplied default instead of an exception.
             return info switch
             {
@@ -673,10 +673,10 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
 
         public async Task<IEnumerable<MinionEntry>> GetMinions(string orgId, IEnumerable<AuthPolicy> policies, string filter)
         {
-            var rscPattern = PolicyEvaluator.GetResourcePattern(AuthorizationActions.ManagedSystem.ReadMetadata, policies);
+            var readMetadataFilterPattern = PolicyEvaluator.GetResourcePattern(AuthorizationActions.ManagedSystem.ReadMetadata, policies);
             var lambda = PredicateBuilder.And(
                 GetOrgIdFilter(orgId),
-                PolicyEvaluator.ToLambda<MinionEntry>(t => t.Id, u => u.Workspace, rscPattern));
+                PolicyEvaluator.ToLambda<MinionEntry>(minion => minion.Id, minion => minion.Workspace, readMetadataFilterPattern));
 
             if (string.IsNullOrEmpty(filter))
             {
@@ -813,7 +813,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
             {
                 {minion => minion.Connected.LastPresentTimestamp, stamp},
             };
-            var result = await _provider.Update(minion => minion.OrgId == orgId && minions.Contains(minion.Id), changes);
+            await _provider.Update(minion => minion.OrgId == orgId && minions.Contains(minion.Id), changes);
         }
 
         public async Task<bool> UpdateHttpCredentialsStatus(string orgId, string minionId, HttpCredentialsStatus status)

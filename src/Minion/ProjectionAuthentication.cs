@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using NationalInstruments.SystemsManagementService.Infrastructure.Extensions;
 
@@ -12,7 +14,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
         /// "new(Name, Keywords)" captures "Name, Keywords".
         /// </summary>
         private static readonly Regex ProjectionRegex = new Regex(@"^\s*new.*[(](.*)[)]$");
-        private static readonly string TemporaryIdName = "__id__";
+        private const string TemporaryIdName = "__id__";
 
         /// <summary>
         /// Adds the resource id as a temporary projection property, so that each returned resource can be
@@ -24,8 +26,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
         public static (string projection, bool returnAllResource) CreateProjection<T>(string queryProjection)
         {
             // With the captured "Name, Keywords" this gives "new(Id as __id__, Name, Keywords)".
-            // The literal must match TemporaryIdName.
-            const string temporaryIdProjection = "new(Id as " + "__id__" + ", {0})";
+            const string temporaryIdProjection = "new(Id as " + TemporaryIdName + ", {0})";
 
             // A null or empty projection is replaced by the default projection for T before
             // matching.
@@ -61,7 +62,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
             // type. An empty result strips nothing.
             var firstResult = result.FirstOrDefault();
             var properties = firstResult?.GetType().GetProperties();
-            foreach (var property in properties ?? Enumerable.Empty<System.Reflection.PropertyInfo>())
+            foreach (var property in properties ?? Enumerable.Empty<PropertyInfo>())
             {
                 // The temporary id is left alone here because every check reads it. It is cleared
                 // afterwards.
@@ -96,7 +97,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
         /// <param name="checks">The members to perform checks upon.</param>
         /// <param name="property">The current property that we are stripping.</param>
         private static void StripUnauthorizedProperty(IEnumerable<object> result, IDictionary<string, ISet<string>> checks,
-            System.Reflection.PropertyInfo property)
+            PropertyInfo property)
         {
             // If we don't have a check associated with the mentioned property then exit.
             if (!checks.TryGetValue(property.Name, out var check))
@@ -117,9 +118,9 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
             }
         }
 
-        private static object GetDefaultValue(System.Type t)
+        private static object GetDefaultValue(Type t)
         {
-            return t.IsValueType && System.Nullable.GetUnderlyingType(t) == null ? System.Activator.CreateInstance(t) : null;
+            return t.IsValueType && Nullable.GetUnderlyingType(t) == null ? Activator.CreateInstance(t) : null;
         }
     }
 }

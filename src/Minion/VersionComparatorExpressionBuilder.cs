@@ -30,9 +30,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
             // builders below can take its length and index it.
             var packageVersionGroupsAccessor = BuildPackageVersionGroupsAccessor(parameter, packageName);
 
-            var andAlsoExpression = BuildExpressionForVersionGroups(type, packageVersionGroupsAccessor, versionGroups);
-
-            return andAlsoExpression;
+            return BuildExpressionForVersionGroups(type, packageVersionGroupsAccessor, versionGroups);
         }
 
         private Expression BuildExpressionForVersionGroups(ExpressionType expressionType, Expression getter, List<VersionGroup> groups)
@@ -202,13 +200,13 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
                 // Only the full-length prefix may end in equality; shorter prefixes must win
                 // strictly at their last group, otherwise a tie there would pass without the later
                 // groups being checked.
-                var lessThanOrEqualComparison = (i == versionGroups.Count - 1) ?
+                var prefixComparison = (i == versionGroups.Count - 1) ?
                     BuildOrEqualsIterativeComparatorExpression(orEqualOperatorFactoryMethod, strictOperatorFactoryMethod, packageVersionGroupsAccessor, versionGroupsDecomposition) :
                     BuildStrictIterativeComparatorExpression(orEqualOperatorFactoryMethod, strictOperatorFactoryMethod, packageVersionGroupsAccessor, versionGroupsDecomposition);
 
                 // If the stored version ends before index i, it is smaller when its groups do not
                 // pass the requested ones, so the result can be true only for less-than operations.
-                ifStatements.Add(BuildCheckForArrayLength(packageVersionGroupsAccessor, i, lessThanOrEqualComparison, BuildShorterVersionExpression(orEqualOperatorFactoryMethod, strictOperatorFactoryMethod, packageVersionGroupsAccessor, versionGroups, i, isLessThanOperation)));
+                ifStatements.Add(BuildCheckForArrayLength(packageVersionGroupsAccessor, i, prefixComparison, BuildShorterVersionExpression(orEqualOperatorFactoryMethod, strictOperatorFactoryMethod, packageVersionGroupsAccessor, versionGroups, i, isLessThanOperation)));
             }
 
             return ChainExpressionsWithOrElse(ifStatements);
@@ -252,9 +250,9 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
             for (int i = 0; i < versionGroups.Count; ++i)
             {
                 var versionGroupsDecomposition = versionGroups.Take(i + 1).ToList();
-                var lessThanComparison = BuildStrictIterativeComparatorExpression(orEqualOperatorFactoryMethod, strictOperatorFactoryMethod, packageVersionGroupsAccessor, versionGroupsDecomposition);
+                var prefixComparison = BuildStrictIterativeComparatorExpression(orEqualOperatorFactoryMethod, strictOperatorFactoryMethod, packageVersionGroupsAccessor, versionGroupsDecomposition);
 
-                ifStatements.Add(BuildCheckForArrayLength(packageVersionGroupsAccessor, i, lessThanComparison, BuildShorterVersionExpression(orEqualOperatorFactoryMethod, strictOperatorFactoryMethod, packageVersionGroupsAccessor, versionGroups, i, isLessThanOperation)));
+                ifStatements.Add(BuildCheckForArrayLength(packageVersionGroupsAccessor, i, prefixComparison, BuildShorterVersionExpression(orEqualOperatorFactoryMethod, strictOperatorFactoryMethod, packageVersionGroupsAccessor, versionGroups, i, isLessThanOperation)));
             }
 
             return ChainExpressionsWithOrElse(ifStatements);
@@ -318,15 +316,13 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
             // Strict on the text part wins outright; otherwise the text must be at least tied and
             // the number must win strictly. With request ("b", 2): ("c", 0) passes, ("b", 3)
             // passes, ("b", 2) fails.
-            var lastGroupCheckExpression = Expression.OrElse(
-                lastGroupOperatorFactoryMethod.DynamicInvoke(new object[] { nonDigitCheckCriteria, Expression.Constant(0) }) as Expression,
+            return Expression.OrElse(
+                lastGroupOperatorFactoryMethod(nonDigitCheckCriteria, Expression.Constant(0)),
                 Expression.AndAlso(
-                    groupOperatorFactoryMethod.DynamicInvoke(new object[] { nonDigitCheckCriteria, Expression.Constant(0) }) as Expression,
-                    lastGroupOperatorFactoryMethod.DynamicInvoke(new object[] { digitGroupAccessor, Expression.Constant(versionGroup.DigitGroup) }) as Expression
+                    groupOperatorFactoryMethod(nonDigitCheckCriteria, Expression.Constant(0)),
+                    lastGroupOperatorFactoryMethod(digitGroupAccessor, Expression.Constant(versionGroup.DigitGroup))
                     )
             );
-
-            return lastGroupCheckExpression;
         }
 
         /// <summary>
@@ -345,15 +341,13 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
 
             // As the strict variant, but the digit check is inclusive, so an exact tie on this
             // group also passes; ("b", 2) against ("b", 2) passes.
-            var lastGroupCheckExpression = Expression.OrElse(
-                lastGroupOperatorFactoryMethod.DynamicInvoke(new object[] { nonDigitCheckCriteria, Expression.Constant(0) }) as Expression,
+            return Expression.OrElse(
+                lastGroupOperatorFactoryMethod(nonDigitCheckCriteria, Expression.Constant(0)),
                 Expression.AndAlso(
-                    groupOperatorFactoryMethod.DynamicInvoke(new object[] { nonDigitCheckCriteria, Expression.Constant(0) }) as Expression,
-                    groupOperatorFactoryMethod.DynamicInvoke(new object[] { digitGroupAccessor, Expression.Constant(versionGroup.DigitGroup) }) as Expression
+                    groupOperatorFactoryMethod(nonDigitCheckCriteria, Expression.Constant(0)),
+                    groupOperatorFactoryMethod(digitGroupAccessor, Expression.Constant(versionGroup.DigitGroup))
                     )
             );
-
-            return lastGroupCheckExpression;
         }
 
         /// <summary>
@@ -370,12 +364,10 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion
 
             // Both the text comparison result against 0 and the digit value use the same operator;
             // with >= and request ("", 12) a stored ("", 12) or ("", 15) passes.
-            var groupCheckExpression = Expression.AndAlso(
-                groupOperatorFactoryMethod.DynamicInvoke(new object[] { nonDigitCheckCriteria, Expression.Constant(0) }) as Expression,
-                groupOperatorFactoryMethod.DynamicInvoke(new object[] { digitGroupAccessor, Expression.Constant(versionGroup.DigitGroup) }) as Expression
+            return Expression.AndAlso(
+                groupOperatorFactoryMethod(nonDigitCheckCriteria, Expression.Constant(0)),
+                groupOperatorFactoryMethod(digitGroupAccessor, Expression.Constant(versionGroup.DigitGroup))
             );
-
-            return groupCheckExpression;
         }
 
         private Expression ChainExpressionsWithAndAlso(List<Expression> expressions)

@@ -1,3 +1,4 @@
+using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Bson.Serialization.Serializers;
 using NationalInstruments.Skyline.DataStore.Providers.Mongo;
@@ -39,8 +40,8 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Minion.V0
                         // Both top-level timestamps are stored as BSON DateTime and read back as
                         // local time, so values round-trip in the server's time zone rather than
                         // as UTC.
-                        cm.GetMemberMap(minion => minion.CreatedTimestamp).SetSerializer(new DateTimeSerializer(DateTimeKind.Local, MongoDB.Bson.BsonType.DateTime));
-                        cm.GetMemberMap(minion => minion.LastUpdatedTimestamp).SetSerializer(new DateTimeSerializer(DateTimeKind.Local, MongoDB.Bson.BsonType.DateTime));
+                        cm.GetMemberMap(minion => minion.CreatedTimestamp).SetSerializer(new DateTimeSerializer(DateTimeKind.Local, BsonType.DateTime));
+                        cm.GetMemberMap(minion => minion.LastUpdatedTimestamp).SetSerializer(new DateTimeSerializer(DateTimeKind.Local, BsonType.DateTime));
                         // Marks MinionEntry as the root of its hierarchy, so the driver writes a
                         // type discriminator into each document.
                         cm.SetIsRootClass(true);
