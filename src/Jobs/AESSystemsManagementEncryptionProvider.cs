@@ -19,7 +19,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
             if (string.IsNullOrEmpty(key))
                 throw new ArgumentNullException(nameof(key));
 
-            this._key = Encoding.UTF8.GetBytes(key);
+            _key = Encoding.UTF8.GetBytes(key);
         }
 
         /// <inheritdoc/>
@@ -49,8 +49,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
 
                 // Output layout is the 16-byte IV followed by the ciphertext, all Base64 encoded.
                 // Decrypt relies on this layout.
-                var encryptedContent = ms.ToArray();
-                return Convert.ToBase64String(encryptedContent);
+                return Convert.ToBase64String(ms.ToArray());
             }
         }
 

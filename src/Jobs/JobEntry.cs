@@ -75,7 +75,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
             get => _scheduledTimestamp;
             set
             {
-                 if (value != null)
+                if (value != null)
                 {
                     _scheduledTimestamp = value.Value.Truncate(TimeSpan.FromMilliseconds(1));
                 }
@@ -94,7 +94,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
             get => _completingJobTimestamp;
             set
             {
-                 if (value != null)
+                if (value != null)
                 {
                     _completingJobTimestamp = value.Value.Truncate(TimeSpan.FromMilliseconds(1));
                 }
@@ -227,7 +227,6 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// </summary>
         public static JobEntry From(JobEntry job)
         {
-
             // Starts from a fresh Jid and fresh timestamps and leaves Result empty. Only Id,
             // Metadata and Config carry over, and the state is OutOfQueue.
             return new JobEntry

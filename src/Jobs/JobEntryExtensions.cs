@@ -12,9 +12,9 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// </summary>
         private static readonly Dictionary<List<string>, long> TimeoutClasses = new Dictionary<List<string>, long>()
         {
-            { new List<string> { "pkg.install", "pkg.remove" }, 24 * 60 * 60},
-            { new List<string> { "nisysmgmt.restart", "nisysmgmt.restart_if_required" }, 15 * 60},
-            { new List<string> { "nilrt_system_image.install" }, 10 * 60}
+            { new List<string> { JobMetadataConstants.InstallPackageFunctionName, JobMetadataConstants.RemovePackageFunctionName }, 24 * 60 * 60},
+            { new List<string> { JobMetadataConstants.RestartFunctionName, JobMetadataConstants.RestartIfRequiredFunctionName }, 15 * 60},
+            { new List<string> { JobMetadataConstants.InstallSystemImageFunctionName }, 10 * 60}
         };
         /// <summary>
         /// Default timeout is 30 seconds, and it is also the per-function unit for pkg.del_repo
@@ -27,7 +27,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// </summary>
         public static bool IsQueuedJob(this JobEntry job)
         {
-            return HasMetadataSet(job, "queued");
+            return HasMetadataSet(job, JobMetadataConstants.QueuedMetadataKey);
         }
 
         /// <summary>
@@ -35,7 +35,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// </summary>
         public static bool IsHidden(this JobEntry job)
         {
-            return HasMetadataSet(job, "_hidden");
+            return HasMetadataSet(job, JobMetadataConstants.HiddenMetadataKey);
         }
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// </summary>
         public static bool HasBootTimeSet(this JobEntry job)
         {
-            return HasMetadata(job, "minion_boot_time");
+            return HasMetadata(job, JobMetadataConstants.MinionBootTimeMetadataKey);
         }
 
         /// <summary>
@@ -51,7 +51,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// </summary>
         public static bool HasProcessIdSet(this JobEntry job)
         {
-            return HasMetadata(job, "minion_pid");
+            return HasMetadata(job, JobMetadataConstants.MinionProcessIdMetadataKey);
         }
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// </summary>
         public static bool HasSystemImageInstalledTimeSet(this JobEntry job)
         {
-            return HasMetadata(job, "nilrt_system_image_installed_time");
+            return HasMetadata(job, JobMetadataConstants.MinionSystemImageInstalledTimeMetadataKey);
         }
 
         /// <summary>
@@ -67,12 +67,12 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// </summary>
         public static bool HasNetworkSettingsSet(this JobEntry job)
         {
-            return HasMetadata(job, "minion_network_settings");
+            return HasMetadata(job, JobMetadataConstants.MinionNetworkSettingsMetadataKey);
         }
 
         public static bool DeleteOnSuccess(this JobEntry job)
         {
-            return HasMetadataSet(job, "_delete_on_success");
+            return HasMetadataSet(job, JobMetadataConstants.DeleteOnSuccessMetadataKey);
         }
 
         private static bool HasMetadataSet(JobEntry job, string key)
@@ -135,17 +135,17 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// </summary>
         public static bool IsSoftwareDeployJob(this JobEntry job)
         {
-            return job.Config.Fun.Contains("state.apply") || JobMetadataConstants.PkgFunctionNames.Any(name => job.Config.Fun.Contains(name));
+            return job.Config.Fun.Contains(JobMetadataConstants.StateApplyFunctionName) || JobMetadataConstants.PkgFunctionNames.Any(name => job.Config.Fun.Contains(name));
         }
 
         public static bool IsSystemImageUpgradeJob(this JobEntry job)
         {
-            return job.Config.Fun.Contains("nilrt_system_image.install");
+            return job.Config.Fun.Contains(JobMetadataConstants.InstallSystemImageFunctionName);
         }
 
         public static bool IsOnConnectJob(this JobEntry job)
         {
-            return GetMetadata<bool>(job, "_on_connect", false);
+            return GetMetadata<bool>(job, JobMetadataConstants.OnConnectMetadataKey, false);
         }
 
         /// <summary>
@@ -206,9 +206,9 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         {
             // A metadata timeout wins over everything else, and a value of -1 turns the timeout
             // check off.
-            if (job.Metadata?.ContainsKey("timeout") == true && job.Metadata["timeout"] != null)
+            if (job.Metadata?.ContainsKey(JobMetadataConstants.TimeoutMetadataKey) == true && job.Metadata[JobMetadataConstants.TimeoutMetadataKey] != null)
             {
-                return Convert.ToInt64(job.Metadata["timeout"]);
+                return Convert.ToInt64(job.Metadata[JobMetadataConstants.TimeoutMetadataKey]);
             }
 
             // The largest class is tried first, so a job that mixes install and restart gets 86400
@@ -221,12 +221,12 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
                 }
             }
 
-            if (job.ContainsFunction("pkg.del_repo"))
+            if (job.ContainsFunction(JobMetadataConstants.RemovePackageFeedFunctionName))
             {
                 // Scales with the function count. For example, 3 functions give 90 seconds.
                 return job.GetFunctionCount() * DefaultTimeoutGeneral;
             }
-            else if (job.ContainsFunction("nisysmgmt.unregister"))
+            else if (job.ContainsFunction(JobMetadataConstants.UnregisterMinionFunctionName))
             {
                 // 5 seconds per target with a 30 second floor. For example, 10 targets give 50
                 // seconds.
@@ -248,7 +248,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
 
             float timeout = job.GetJobTimeout();
             // -1 can only come from metadata and means the job never times out.
-            if (timeout == -1)
+            if (timeout == JobMetadataConstants.InfiniteTimeoutMetadataValue)
             {
                 return false;
             }
@@ -277,10 +277,10 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         {
             // The first argument is masked in place. The change also affects any copy that shares
             // the Config lists.
-            IEnumerable<List<object>> arguments = job.GetArgumentsForFunction("nisysmgmt.set_superuser_password");
+            IEnumerable<List<object>> arguments = job.GetArgumentsForFunction(JobMetadataConstants.SetPasswordFunctionName);
             foreach (var argument in arguments)
             {
-                argument[0] = "********";
+                argument[0] = JobMetadataConstants.SensitiveDataPlaceholder;
             }
 
             return job;
@@ -291,7 +291,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// </summary>
         public static JobEntry EncryptSensitiveData(this JobEntry job, ISystemsManagementEncryptionProvider encryptionProvider)
         {
-            IEnumerable<List<object>> arguments = job.GetArgumentsForFunction("nisysmgmt.set_superuser_password");
+            IEnumerable<List<object>> arguments = job.GetArgumentsForFunction(JobMetadataConstants.SetPasswordFunctionName);
             foreach (var argument in arguments)
             {
                 // This runs lazily over the Arg lists in place. A missing or empty password
@@ -307,7 +307,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// </summary>
         public static JobEntry DecryptSensitiveData(this JobEntry job, ISystemsManagementEncryptionProvider encryptionProvider)
         {
-            IEnumerable<List<object>> arguments = job.GetArgumentsForFunction("nisysmgmt.set_superuser_password");
+            IEnumerable<List<object>> arguments = job.GetArgumentsForFunction(JobMetadataConstants.SetPasswordFunctionName);
             foreach (var argument in arguments)
             {
                 argument[0] = encryptionProvider.Decrypt(argument[0] as string);
@@ -323,58 +323,58 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
                 return defaultValue;
             }
 
-            if (!job.Metadata.TryGetValue(key, out var attemptCount))
+            if (!job.Metadata.TryGetValue(key, out var value))
             {
                 return defaultValue;
             }
 
             // The stored value is cast directly, so an int that was deserialized as a long or a
             // JsonElement throws InvalidCastException.
-            return (T)attemptCount;
+            return (T)value;
         }
 
         //defaulting to attempt count of 1 as first valid attempt
         public static int GetAttemptCount(this JobEntry job)
         {
-            return job.GetMetadata("_attempt_count", 1);
+            return job.GetMetadata(JobMetadataConstants.AttemptCountMetadataKey, 1);
         }
 
         public static void IncrementAttemptCount(this JobEntry job)
         {
             // Throws when Metadata is null. The first increment stores 2 because the default count
             // is 1.
-            job.Metadata["_attempt_count"] = job.GetAttemptCount() + 1;
+            job.Metadata[JobMetadataConstants.AttemptCountMetadataKey] = job.GetAttemptCount() + 1;
         }
 
         public static int GetRetryAttempts(this JobEntry job)
         {
-            return job.GetMetadata("_retry_attempts", 1);
+            return job.GetMetadata(JobMetadataConstants.RetryAttempts, 1);
         }
 
         public static string GetOrgId(this JobEntry job)
         {
-            return job.GetMetadata<string>("orgId", null);
+            return job.GetMetadata<string>(JobMetadataConstants.OrgIdMetadataKey, null);
         }
 
         public static object GetNetworkSettings(this JobEntry job)
         {
-            return job.GetMetadata<object>("minion_network_settings", null);
+            return job.GetMetadata<object>(JobMetadataConstants.MinionNetworkSettingsMetadataKey, null);
         }
 
         public static string GetResendJobIdIfNotRunning(this JobEntry job)
         {
-            return job.GetMetadata<string>("resend_jid_if_not_running", null);
+            return job.GetMetadata<string>(JobMetadataConstants.ResendJobIdIfNotRunningMetadataKey, null);
         }
 
         public static void SetExecutionDelay(this JobEntry job, double executionDelay)
         {
             // Throws when Metadata is null.
-            job.Metadata["execution_delay"] = executionDelay;
+            job.Metadata[JobMetadataConstants.ExecutionDelayMetadataKey] = executionDelay;
         }
 
         public static double GetExecutionDelay(this JobEntry job)
         {
-            return job.GetMetadata("execution_delay", default(double));
+            return job.GetMetadata(JobMetadataConstants.ExecutionDelayMetadataKey, default(double));
         }
     }
 

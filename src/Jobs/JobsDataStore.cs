@@ -152,8 +152,8 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
             }
 
             // While locked, a blackout set or unset job at the head of the queue may still run.
-            if (nextJob.Config.Fun.Contains("nisysmgmt.unset_blackout") ||
-                nextJob.Config.Fun.Contains("nisysmgmt.set_blackout"))
+            if (nextJob.Config.Fun.Contains(JobMetadataConstants.UnsetMinionBlackoutFunctionName) ||
+                nextJob.Config.Fun.Contains(JobMetadataConstants.SetMinionBlackoutFunctionName))
             {
                 return nextJob;
             }
@@ -170,8 +170,8 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
             // matches.
             await _dataProvider.Delete(job => minionIds.Contains(job.Id) &&
                                               (job.Metadata == null ||
-                                               !job.Metadata.ContainsKey("orgId") ||
-                                               (string)job.Metadata["orgId"] == orgId));
+                                               !job.Metadata.ContainsKey(JobMetadataConstants.OrgIdMetadataKey) ||
+                                               (string)job.Metadata[JobMetadataConstants.OrgIdMetadataKey] == orgId));
         }
 
         /// <inheritdoc />
@@ -213,13 +213,13 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
                 query = query.And(job => jobId == job.Jid);
 
             if (state != null)
-                query = query.And(job => (int?)state == (int?)job.State);
+                query = query.And(job => state == job.State);
 
             if (function != null)
                 query = query.And(job => job.Config.Fun.Contains(function));
 
             if (minionIds != null)
-                query = query.And(job => orgId == (string)job.Metadata["orgId"] && minionIds.Contains(job.Id));
+                query = query.And(job => orgId == (string)job.Metadata[JobMetadataConstants.OrgIdMetadataKey] && minionIds.Contains(job.Id));
 
             return await _dataProvider.Get(
                 query,
@@ -229,25 +229,25 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// <inheritdoc />
         public async Task SetJobMinionBootTime(SaltJobResourceId job, string bootTime)
         {
-            await SetJobMinionMetadata(job.JobId, job.MinionId, "minion_boot_time", bootTime);
+            await SetJobMinionMetadata(job.JobId, job.MinionId, JobMetadataConstants.MinionBootTimeMetadataKey, bootTime);
         }
 
         /// <inheritdoc />
         public async Task<string> GetJobMinionBootTime(SaltJobResourceId job)
         {
-            return await GetJobMinionMetadata(job.JobId, job.MinionId, "minion_boot_time") as string;
+            return await GetJobMinionMetadata(job.JobId, job.MinionId, JobMetadataConstants.MinionBootTimeMetadataKey) as string;
         }
 
         /// <inheritdoc />
         public async Task SetJobMinionProcessId(SaltJobResourceId job, long processId)
         {
-            await SetJobMinionMetadata(job.JobId, job.MinionId, "minion_pid", processId);
+            await SetJobMinionMetadata(job.JobId, job.MinionId, JobMetadataConstants.MinionProcessIdMetadataKey, processId);
         }
 
         /// <inheritdoc />
         public async Task<long> GetJobMinionProcessId(SaltJobResourceId job)
         {
-            var result = await GetJobMinionMetadata(job.JobId, job.MinionId, "minion_pid");
+            var result = await GetJobMinionMetadata(job.JobId, job.MinionId, JobMetadataConstants.MinionProcessIdMetadataKey);
             // Unboxing to long throws if the job or the minion_pid entry is missing, because the
             // metadata lookup then yields null.
             return (long)result;
@@ -255,23 +255,23 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
 
         public async Task SetSystemImageInstalledTime(SaltJobResourceId job, string systemImageInstalledTime)
         {
-            await SetJobMinionMetadata(job.JobId, job.MinionId, "nilrt_system_image_installed_time", systemImageInstalledTime);
+            await SetJobMinionMetadata(job.JobId, job.MinionId, JobMetadataConstants.MinionSystemImageInstalledTimeMetadataKey, systemImageInstalledTime);
         }
 
         public async Task<string> GetSystemImageInstalledTime(SaltJobResourceId job)
         {
-            return await GetJobMinionMetadata(job.JobId, job.MinionId, "nilrt_system_image_installed_time") as string;
+            return await GetJobMinionMetadata(job.JobId, job.MinionId, JobMetadataConstants.MinionSystemImageInstalledTimeMetadataKey) as string;
         }
         /// <inheritdoc />
         public async Task SetJobMinionNetworkSettings(SaltJobResourceId job, object networkSettings)
         {
-            await SetJobMinionMetadata(job.JobId, job.MinionId, "minion_network_settings", networkSettings);
+            await SetJobMinionMetadata(job.JobId, job.MinionId, JobMetadataConstants.MinionNetworkSettingsMetadataKey, networkSettings);
         }
 
         /// <inheritdoc />
         public async Task<object> GetJobMinionNetworkSettings(SaltJobResourceId job)
         {
-            return await GetJobMinionMetadata(job.JobId, job.MinionId, "minion_network_settings");
+            return await GetJobMinionMetadata(job.JobId, job.MinionId, JobMetadataConstants.MinionNetworkSettingsMetadataKey);
         }
 
         /// <inheritdoc />
@@ -286,7 +286,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         {
             // Returns true only when the flag was not already set, so of several callers marking
             // the same job as resent, only the first gets true.
-            return SetJobMinionMetadataAtomically(job.JobId, job.MinionId, "resent", true);
+            return SetJobMinionMetadataAtomically(job.JobId, job.MinionId, JobMetadataConstants.ResentMetadataKey, true);
         }
 
         /// <inheritdoc />
@@ -314,7 +314,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// <inheritdoc />
         public Task<IEnumerable<JobEntry>> GetDispatchedJobs(string orgId, string minionId, JobState state)
         {
-            return _dataProvider.Get(job => job.DispatchedTimestamp != null && job.State == state && job.Id == minionId && orgId == (string)job.Metadata["orgId"]);
+            return _dataProvider.Get(job => job.DispatchedTimestamp != null && job.State == state && job.Id == minionId && orgId == (string)job.Metadata[JobMetadataConstants.OrgIdMetadataKey]);
         }
 
         private async Task SetJobMinionMetadata(string jobId, string minionId, string metadataKey, object metadataValue)
@@ -348,12 +348,12 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         {
             // Takes the oldest matching job by creation time; the page size of 1 keeps the result
             // to at most one row.
-            var jobs = await _dataProvider.Get(item => orgId == (string)item.Metadata["orgId"] &&
+            var jobs = await _dataProvider.Get(item => orgId == (string)item.Metadata[JobMetadataConstants.OrgIdMetadataKey] &&
                                                  item.Id == minionId &&
-                                                 item.Config.Fun.Contains("nisysmgmt.unset_blackout") &&
+                                                 item.Config.Fun.Contains(JobMetadataConstants.UnsetMinionBlackoutFunctionName) &&
                                                  item.State != JobState.Canceled &&
-                                                 item.Metadata.ContainsKey("queued") &&
-                                                 (bool)item.Metadata["queued"] &&
+                                                 item.Metadata.ContainsKey(JobMetadataConstants.QueuedMetadataKey) &&
+                                                 (bool)item.Metadata[JobMetadataConstants.QueuedMetadataKey] &&
                                                  item.DispatchedTimestamp == null,
                 new OrderByQuery<JobEntry>(item => item.CreatedTimestamp),
                 new PaginationQuery(0, 1));
@@ -365,11 +365,11 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         {
             // Both InQueue and OutOfQueue jobs are candidates, but only queued, never-dispatched
             // ones for this org and minion. The oldest by creation time comes first.
-            var jobs = await _dataProvider.Get(item => orgId == (string)item.Metadata["orgId"] &&
+            var jobs = await _dataProvider.Get(item => orgId == (string)item.Metadata[JobMetadataConstants.OrgIdMetadataKey] &&
                                                  item.Id == minionId &&
                                                  (item.State == JobState.InQueue || item.State == JobState.OutOfQueue) &&
-                                                 item.Metadata.ContainsKey("queued") &&
-                                                 (bool)item.Metadata["queued"] &&
+                                                 item.Metadata.ContainsKey(JobMetadataConstants.QueuedMetadataKey) &&
+                                                 (bool)item.Metadata[JobMetadataConstants.QueuedMetadataKey] &&
                                                  item.DispatchedTimestamp == null,
                 new OrderByQuery<JobEntry>(item => item.CreatedTimestamp),
                 new PaginationQuery(0, 1));
@@ -380,11 +380,11 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// <inheritdoc />
         public Task<IEnumerable<JobEntry>> GetQueuedJobsInProgress(string orgId, string minionId)
         {
-            return _dataProvider.Get(item => orgId == (string)item.Metadata["orgId"] &&
+            return _dataProvider.Get(item => orgId == (string)item.Metadata[JobMetadataConstants.OrgIdMetadataKey] &&
                                item.Id == minionId &&
                                item.State == JobState.InProgress &&
-                               item.Metadata.ContainsKey("queued") &&
-                               (bool)item.Metadata["queued"]);
+                               item.Metadata.ContainsKey(JobMetadataConstants.QueuedMetadataKey) &&
+                               (bool)item.Metadata[JobMetadataConstants.QueuedMetadataKey]);
         }
 
         /// <inheritdoc />
@@ -392,8 +392,8 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         {
             return _dataProvider.Get(item => item.State == state &&
                                item.DispatchedTimestamp == null &&
-                               item.Metadata.ContainsKey("_on_connect") &&
-                               (bool)item.Metadata["_on_connect"]);
+                               item.Metadata.ContainsKey(JobMetadataConstants.OnConnectMetadataKey) &&
+                               (bool)item.Metadata[JobMetadataConstants.OnConnectMetadataKey]);
         }
 
         /// <inheritdoc />
@@ -483,7 +483,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         {
             // The single-argument overload below reads First() and would throw on an empty
             // sequence, so empty input returns early.
-            if(!jobs.Any())
+            if (!jobs.Any())
             {
                 return;
             }
@@ -504,12 +504,12 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         {
             var minionIdsForQueuedJobs = await _dataProvider.Get(
                 query: job => job.State == state &&
-                              job.Metadata.ContainsKey("queued") &&
-                              (bool)job.Metadata["queued"],
+                              job.Metadata.ContainsKey(JobMetadataConstants.QueuedMetadataKey) &&
+                              (bool)job.Metadata[JobMetadataConstants.QueuedMetadataKey],
                 selectQuery: job => new JobMinion
                 {
                     MinionId = job.Id,
-                    OrgId = (string)job.Metadata["orgId"]
+                    OrgId = (string)job.Metadata[JobMetadataConstants.OrgIdMetadataKey]
                 });
 
             // Use distinct because the result could have the same minion id more than once
@@ -530,25 +530,24 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
             {
                 // Each iteration captures its own resource, so each clause keeps its own job and
                 // minion ids.
-                var jobDispatchedCriteria = (Expression<Func<JobEntry, bool>>)(job => job.Jid == resource.JobId && job.Id == resource.MinionId);
-                isAnyOfJobsResourcesExpression = Expression.OrElse(isAnyOfJobsResourcesExpression, jobDispatchedCriteria.Body);
-                parameters.AddRange(jobDispatchedCriteria.Parameters);
+                var jobResourceCriteria = (Expression<Func<JobEntry, bool>>)(job => job.Jid == resource.JobId && job.Id == resource.MinionId);
+                isAnyOfJobsResourcesExpression = Expression.OrElse(isAnyOfJobsResourcesExpression, jobResourceCriteria.Body);
+                parameters.AddRange(jobResourceCriteria.Parameters);
             }
 
             // Each clause lambda has its own parameter. They are all rebound to the one passed in
             // so the combined body can be used in a single lambda.
-            var jobResourcesExpression = ParameterRebinder.ReplaceParameters(parameters.ToDictionary(param => param, param => jobParameterExpression), isAnyOfJobsResourcesExpression);
-            return jobResourcesExpression;
+            return ParameterRebinder.ReplaceParameters(parameters.ToDictionary(param => param, param => jobParameterExpression), isAnyOfJobsResourcesExpression);
         }
 
         private Expression<Func<JobEntry, bool>> CreateIsAnyOfJobsResourceExpression(IEnumerable<SaltJobResourceId> saltJobResourceIds)
         {
             // Requires at least one resource. The first pair forms the base clause and the
             // remaining pairs are OR-ed onto it.
-            Expression<Func<JobEntry, bool>> jobDispatchedCriteria = (job) => job.Id == saltJobResourceIds.First().MinionId && job.Jid == saltJobResourceIds.First().JobId;
-            var isAnyOfJobsResourcesExpression = CreateIsAnyOfJobsResourceExpression(saltJobResourceIds.Skip(1), jobDispatchedCriteria.Parameters.First());
-            return (Expression.Lambda(Expression.OrElse(isAnyOfJobsResourcesExpression, jobDispatchedCriteria.Body),
-            jobDispatchedCriteria.Parameters.First()) as Expression<Func<JobEntry, bool>>);
+            Expression<Func<JobEntry, bool>> jobResourceCriteria = (job) => job.Id == saltJobResourceIds.First().MinionId && job.Jid == saltJobResourceIds.First().JobId;
+            var isAnyOfJobsResourcesExpression = CreateIsAnyOfJobsResourceExpression(saltJobResourceIds.Skip(1), jobResourceCriteria.Parameters.First());
+            return Expression.Lambda(Expression.OrElse(isAnyOfJobsResourcesExpression, jobResourceCriteria.Body),
+            jobResourceCriteria.Parameters.First()) as Expression<Func<JobEntry, bool>>;
         }
 
         public Task<IEnumerable<string>> GetMinionsWithRefreshJobsInState(JobState state)
@@ -557,8 +556,8 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
             // applied here.
             return _dataProvider.Get(
                 query: item => item.State == state &&
-                               item.Metadata.ContainsKey("_on_connect") &&
-                               (bool)item.Metadata["_on_connect"],
+                               item.Metadata.ContainsKey(JobMetadataConstants.OnConnectMetadataKey) &&
+                               (bool)item.Metadata[JobMetadataConstants.OnConnectMetadataKey],
                 selectQuery: item => item.Id);
         }
     }

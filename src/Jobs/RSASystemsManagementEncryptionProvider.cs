@@ -38,8 +38,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
             byte[] encryptedText = RSAalg.Encrypt(dataBytes, false);
 
             // Convert byte[] to base64 encoded string
-            var encryptedData = Convert.ToBase64String(encryptedText);
-            return encryptedData;
+            return Convert.ToBase64String(encryptedText);
         }
 
         /// <summary>
@@ -58,8 +57,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
             var originalMessage = RSAalg.Decrypt(dataBytes, false);
 
             // Convert the decrypted message back to a string
-            var unencryptedData = Encoding.UTF8.GetString(originalMessage);
-            return unencryptedData; 
+            return Encoding.UTF8.GetString(originalMessage);
         }
 
         /// <summary>
@@ -68,13 +66,13 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs
         /// </summary>
         private static RSACryptoServiceProvider GetSystemsManagementCryptoProvider()
         {
-            var rsaCservParams = new CspParameters
+            var cspParameters = new CspParameters
             {
                 KeyContainerName = "SystemsManagement",
             };
 
             // Create a new instance of RSACryptoServiceProvider        
-            return new RSACryptoServiceProvider(rsaCservParams);
+            return new RSACryptoServiceProvider(cspParameters);
         }
     }
 }

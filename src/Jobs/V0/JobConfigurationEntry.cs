@@ -10,7 +10,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs.V0
     /// </summary>
     [BsonIgnoreExtraElements]
     public class JobConfigurationEntry :
-        System.IEquatable<JobConfigurationEntry>
+        IEquatable<JobConfigurationEntry>
     {
         /// <summary>
         /// The parameterless constructor is needed so the BSON mapper can create the object.

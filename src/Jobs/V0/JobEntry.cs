@@ -11,7 +11,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs.V0
     /// </summary>
     [BsonIgnoreExtraElements]
     public class JobEntry :
-        System.IEquatable<JobEntry>
+        IEquatable<JobEntry>
     {
         private DateTime _createdTimestamp;
         private DateTime _lastUpdatedTimestamp;

@@ -11,7 +11,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs.V0
     /// </summary>
     [BsonIgnoreExtraElements]
     public class JobResultEntry :
-        System.IEquatable<JobResultEntry>
+        IEquatable<JobResultEntry>
     {
         public JobResultEntry()
         {

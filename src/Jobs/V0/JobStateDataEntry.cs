@@ -8,7 +8,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs.V0
     /// </summary>
     [BsonIgnoreExtraElements]
     public class JobStateDataEntry :
-        System.IEquatable<JobStateDataEntry>
+        IEquatable<JobStateDataEntry>
     {
         public string BootTime { get; set; }
 

@@ -1,3 +1,4 @@
+using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Bson.Serialization.Serializers;
 using NationalInstruments.Skyline.DataStore.Providers.Mongo;
@@ -34,9 +35,9 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Jobs.V0
                     // Both timestamps are read back as Local time. The BSON value itself is stored
                     // in UTC.
                     cm.GetMemberMap(job => job.CreatedTimestamp)
-                      .SetSerializer(new DateTimeSerializer(DateTimeKind.Local, MongoDB.Bson.BsonType.DateTime));
+                      .SetSerializer(new DateTimeSerializer(DateTimeKind.Local, BsonType.DateTime));
                     cm.GetMemberMap(job => job.LastUpdatedTimestamp)
-                      .SetSerializer(new DateTimeSerializer(DateTimeKind.Local, MongoDB.Bson.BsonType.DateTime));
+                      .SetSerializer(new DateTimeSerializer(DateTimeKind.Local, BsonType.DateTime));
                     // Marks JobEntry as the root of a hierarchy so that derived job types get a
                     // discriminator.
                     cm.SetIsRootClass(true);
