@@ -16,9 +16,9 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
     /// </summary>
     public class EventsSaltListener : SaltListenerBase
     {
-        private System.Timers.Timer _saltApiConnectionTimer;
+        private Timer _saltApiConnectionTimer;
 
-        private System.Timers.Timer _retrieveEventsTimer;
+        private Timer _retrieveEventsTimer;
 
         private HttpClient _httpClient = new HttpClient();
 

@@ -10,7 +10,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
     /// through calling a single dependency injected instance of type ISaltClientContext.
     /// </para>
     /// </summary>
-    public interface ISaltClientContext : System.IDisposable
+    public interface ISaltClientContext : IDisposable
     {
         /// <summary>
         /// We use a localized root logger so that any components relying on the logger

@@ -43,21 +43,21 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
         private Task WaitTask()
         {
             // a new TaskCompletionSource to attach the return task to
-            var t = new TaskCompletionSource<bool>();
+            var waiter = new TaskCompletionSource<bool>();
 
             // enqueue the task
-            _queue.Enqueue(t);
+            _queue.Enqueue(waiter);
 
             // wait on the semaphore
             _semaphore.WaitAsync().ContinueWith(_ =>
             {
                 // upon return, set the result of the enqueued task to true
-                if (_queue.TryDequeue(out var t2))
-                    t2.SetResult(true);
+                if (_queue.TryDequeue(out var oldestWaiter))
+                    oldestWaiter.SetResult(true);
             }, TaskScheduler.Default);
 
             // return the new task
-            return t.Task;
+            return waiter.Task;
         }
 
         public void Release()

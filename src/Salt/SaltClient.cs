@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
 using NationalInstruments.SystemLink.Logging;
 using NationalInstruments.SystemsManagementService.Infrastructure.Errors;
@@ -85,7 +86,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
             saltApiRequestData["password"] = _saltApiPassword;
             saltApiRequestData["eauth"] = _saltApiEauth;
             string serializedData = saltApiRequestData.Serialize();
-            return new StringContent(serializedData, System.Text.Encoding.UTF8,
+            return new StringContent(serializedData, Encoding.UTF8,
                 "application/json");
         }
 
@@ -133,7 +134,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
         {
             var wheel = new SaltWheel
             {
-                Fun = "key.print",
+                Fun = JobMetadataConstants.SaltWheelKeyPrintFunctionName,
                 Arg = new List<object>
                                    {
                                        "*"
@@ -301,14 +302,13 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
             var keyDeleteSucceededIds = await KeyDeleteAsync(orgId, authorizedKeyActions);
             var keyRejectSucceededIds = await KeyRejectAsync(orgId, authorizedKeyActions);
 
-            var allSucceededIds = keyAcceptSucceededIds.Concat(keyDeleteSucceededIds).Concat(keyRejectSucceededIds);
-            var allSucceededIdsList = allSucceededIds.ToList();
+            var allSucceededIds = keyAcceptSucceededIds.Concat(keyDeleteSucceededIds).Concat(keyRejectSucceededIds).ToList();
 
-            var failedIds = allKeys.Except(allSucceededIdsList).ToList();
+            var failedIds = allKeys.Except(allSucceededIds).ToList();
 
             return new MinionKeyActionResponseModel
             {
-                ActivateAcceptSucceededIds = allSucceededIdsList,
+                ActivateAcceptSucceededIds = allSucceededIds,
                 FailedIds = failedIds
             };
         }
@@ -359,7 +359,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
         {
             return new SaltWheel()
             {
-                Fun = "key.accept",
+                Fun = JobMetadataConstants.SaltWheelKeyAcceptFunctionName,
                 Arg = new List<object>()
                 {
                     keys,
@@ -398,7 +398,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
             // it is in.
             return new SaltWheel
             {
-                Fun = "key.delete_dict",
+                Fun = JobMetadataConstants.SaltWheelKeyDeleteFunctionName,
                 Arg = new List<object>
                 {
                     new Dictionary<string, object>
@@ -429,16 +429,15 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
                 return Enumerable.Empty<string>();
             }
 
-           // Only ids the master lists as rejected after the call count as succeeded.
-           return ProcessManageKeysWheelResult(rejectKeysWheelResultData, "minions_rejected");
-
+            // Only ids the master lists as rejected after the call count as succeeded.
+            return ProcessManageKeysWheelResult(rejectKeysWheelResultData, "minions_rejected");
         }
 
         private SaltWheel CreateRejectKeysWheel(IEnumerable<string> keys)
         {
             return new SaltWheel
             {
-                Fun = "key.reject",
+                Fun = JobMetadataConstants.SaltWheelKeyRejectFunctionName,
                 Arg = new List<object>()
                 {
                     keys, // this is match which also supports a list
@@ -455,7 +454,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
         public async Task<(string privateKey, string publicKey)> GenerateApprovedKeys(string orgId, string minionId)
         {
             var result = await ExecuteWheelAsync(orgId, new SaltWheel {
-                Fun = "key.gen_accept",
+                Fun = JobMetadataConstants.SaltWheelKeyGenAcceptFunctionName,
                 Arg = new List<object>() { minionId },
                 KeywordArgs = new Dictionary<string, object>() 
                 { 
@@ -474,7 +473,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
         {
             var result = await ExecuteWheelAsync(orgId, new SaltWheel
             {
-                Fun = "key.finger_master"
+                Fun = JobMetadataConstants.SaltWheelKeyMasterFingerFunctionName
             });
             var returnData = result.Return as IDictionary<string, object>;
             var local = returnData["local"] as IDictionary<string, object>;
@@ -517,7 +516,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
                     parsedArgs.Add(new List<object>());
                 }
             }
-            var requestData = new Dictionary<string, object>()
+            return new Dictionary<string, object>()
             {
                 { "client", "local_async" },
                 { "jid", job.Jid },
@@ -527,19 +526,17 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
                 { "arg", parsedArgs },
                 { "metadata", job.Metadata },
             };
-            return requestData;
         }
 
         internal static Dictionary<string, object> GetSaltApiRunWheelRequestData(SaltWheel wheel)
         {
-            var requestData = new Dictionary<string, object>()
+            return new Dictionary<string, object>()
             {
                 { "client", "wheel" },
                 { "fun", wheel.Fun },
                 { "arg", wheel.Arg ?? new List<object>() },
                 { "kwarg", wheel.KeywordArgs ?? new Dictionary<string, object>() },
             };
-            return requestData;
         }
         #endregion
         public Task<WheelResultData> WriteHttpCredentials(string orgId, string fileContent, string fileName)
@@ -547,7 +544,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
             return ExecuteWheelAsync(orgId,
                     new SaltWheel
                     {
-                        Fun = "pillar_roots.write",
+                        Fun = JobMetadataConstants.SaltWheelWritePillarRootsFile,
                         Arg = new List<object> { fileContent, fileName },
                     });
         }
@@ -557,7 +554,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
             return ExecuteWheelAsync(orgId,
                     new SaltWheel
                     {
-                        Fun = "nisysmgmt.validate_or_create_rabbitmq_credentials",
+                        Fun = JobMetadataConstants.SaltWheelValidateOrCreateRabbitMQCredentials,
                         Arg = new List<object> { minionId },
                     });
         }
@@ -567,7 +564,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
             await ExecuteWheelAsync(orgId,
                     new SaltWheel
                     {
-                        Fun = "nisysmgmt.unregister_minions",
+                        Fun = JobMetadataConstants.SaltDeleteMinionsData,
                         Arg = new List<object> { minions },
                     });
         }

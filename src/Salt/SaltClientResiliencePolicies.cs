@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using NationalInstruments.SystemLink.ServiceBase;
+using Polly.Contrib.WaitAndRetry;
 
 namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
 {
@@ -33,7 +34,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
         {
             // Yields retryCount waits; with 1 s initial and 5 retries the waits are randomized but
             // grow roughly exponentially from about 1 s.
-            return Polly.Contrib.WaitAndRetry.Backoff.DecorrelatedJitterBackoffV2(_initialWaitDuration, retryCount);
+            return Backoff.DecorrelatedJitterBackoffV2(_initialWaitDuration, retryCount);
         }
     }
 }

@@ -282,7 +282,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
             var change = data.Value<string>("change");
             return FeedsChanged.InvokeAsync(this, new FeedsChangedEventArgs
             {
-                MinionId =minionId,
+                MinionId = minionId,
                 OrgId = orgId,
                 Change = change,
                 Path = path
@@ -312,7 +312,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
             // Cast is lazy, and a non-string entry throws only when a subscriber enumerates the
             // ids.
             var lostMinionIds = lostMinions.Cast<string>();
-            return MinionsDisconnected.InvokeAsync(this, new MinionsDisconnectedEventArgs(lostMinionIds, stamp,orgId));
+            return MinionsDisconnected.InvokeAsync(this, new MinionsDisconnectedEventArgs(lostMinionIds, stamp, orgId));
         }
 
         protected Task OnMinionsPresent(string orgId, IList<object> presentMinions, IDictionary<string, object> data)
@@ -320,7 +320,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Salt
             var stamp = data.Value<DateTime>("_stamp");
 
             var presentMinionIds = presentMinions.Cast<string>();
-            return MinionsPresent.InvokeAsync(this, new MinionsPresentEventArgs(presentMinionIds, stamp,orgId));
+            return MinionsPresent.InvokeAsync(this, new MinionsPresentEventArgs(presentMinionIds, stamp, orgId));
         }
 
         protected Task OnJobCompleted(string orgId, IDictionary<string, object> data)
