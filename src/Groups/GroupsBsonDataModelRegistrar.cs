@@ -1,3 +1,4 @@
+using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Bson.Serialization.Serializers;
 using NationalInstruments.Skyline.DataStore.Providers.Mongo;
@@ -23,13 +24,13 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Groups
                 {
                     // Id is stored as the document's _id, so it is unique per collection.
                     cm.MapIdProperty(group => group.Id).SetElementName("_id");
-                    cm.MapProperty(group => group.LastUpdatedTimestamp).SetElementName("last_updated_timestamp");
+                    cm.MapProperty(group => group.LastUpdatedTimestamp).SetElementName(GroupMetadataConstants.LastUpdatedTimestampKey);
                     cm.MapProperty(group => group.OrgId).SetElementName("orgId");
-                    cm.MapProperty(group => group.Name).SetElementName("name");
+                    cm.MapProperty(group => group.Name).SetElementName(GroupMetadataConstants.Name);
                     // The value is read back as Local time. It is stored as a BSON DateTime in
                     // UTC.
                     cm.GetMemberMap(group => group.LastUpdatedTimestamp)
-                      .SetSerializer(new DateTimeSerializer(DateTimeKind.Local, MongoDB.Bson.BsonType.DateTime));
+                      .SetSerializer(new DateTimeSerializer(DateTimeKind.Local, BsonType.DateTime));
                     cm.SetIsRootClass(true);
                 });
             }

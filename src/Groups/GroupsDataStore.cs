@@ -78,8 +78,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Groups
             await _provider.Delete(group => group.OrgId == orgId && existingGroupIds.Contains(group.Id));
             // Ids that were not found are returned, evaluated lazily from groupIds. For example, a
             // request for {a,b} with only a present returns {b}.
-            var nonExistingGroups = groupIds.Except(existingGroupIds);
-            return nonExistingGroups;
+            return groupIds.Except(existingGroupIds);
         }
     }
 }

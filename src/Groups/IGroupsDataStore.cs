@@ -12,7 +12,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Groups
         Task<IEnumerable<GroupEntry>> GetAllGroups(string orgId);
 
         /// <summary>
-        /// Returns the ids that were removed, which may be fewer than those requested.
+        /// Returns the requested ids that did not exist, so nothing was removed for them.
         /// </summary>
         Task<IEnumerable<string>> RemoveGroups(string orgId, IEnumerable<string> groupIds);
     }

@@ -78,7 +78,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Migration
             return new JobResultEntry()
             {
                 Retcode = GetItemsFromObject<int>(resultEntry.Retcode),
-                Return = GetReturnFromTheObject(resultEntry.Return),
+                Return = GetReturnFromObject(resultEntry.Return),
                 Success = GetItemsFromObject<bool>(resultEntry.Success)
             };
         }
@@ -113,11 +113,11 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Migration
         {
             // A timeout of -1 in V1 is written as 0 for V0. This rewrites the caller's metadata
             // dictionary in place, and it runs even when the config is null.
-            if (metadata?.ContainsKey("timeout") == true)
+            if (metadata?.ContainsKey(JobMetadataConstants.TimeoutMetadataKey) == true)
             {
-                if (System.Convert.ToInt64(metadata["timeout"]) == -1)
+                if (Convert.ToInt64(metadata[JobMetadataConstants.TimeoutMetadataKey]) == JobMetadataConstants.InfiniteTimeoutMetadataValue)
                 {
-                    metadata["timeout"] = 0;
+                    metadata[JobMetadataConstants.TimeoutMetadataKey] = 0;
                 }
             }
 
@@ -225,19 +225,19 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Migration
             // State data is added into the V0 metadata dictionary itself, not a copy. A key
             // already present there makes Add throw, and a null Metadata with non-null state data
             // throws as well.
-            var metaData = jobEntry.Config.JobKeywordArguments.Metadata;
+            var metadata = jobEntry.Config.JobKeywordArguments.Metadata;
             if (jobEntry.JobStateData != null)
             {
                 foreach (var state in jobEntry.JobStateData)
                 {
-                    metaData.Add(state.Key, state.Value);
+                    metadata.Add(state.Key, state.Value);
                 }
             }
 
-            return metaData;
+            return metadata;
         }
 
-        private static List<object> GetReturnFromTheObject(object item)
+        private static List<object> GetReturnFromObject(object item)
         {
             if (item == null)
             {

@@ -29,11 +29,11 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Migration
             // matching the function name whether it is stored as a single string or a list, at top
             // level or under Config.
             await providerV0.Delete(item =>
-                (item.Functions as string != null && item.Functions as string == "nisysmgmt.set_superuser_password") ||
-                (item.Functions as List<string> != null && (item.Functions as List<string>).Contains("nisysmgmt.set_superuser_password")) ||
+                (item.Functions as string != null && item.Functions as string == JobMetadataConstants.SetPasswordFunctionName) ||
+                (item.Functions as List<string> != null && (item.Functions as List<string>).Contains(JobMetadataConstants.SetPasswordFunctionName)) ||
                 (item.Config != null &&
-                    ((item.Config.Fun as string != null && item.Config.Fun as string == "nisysmgmt.set_superuser_password") ||
-                     (item.Config.Fun as List<string> != null && (item.Config.Fun as List<string>).Contains("nisysmgmt.set_superuser_password")))));
+                    ((item.Config.Fun as string != null && item.Config.Fun as string == JobMetadataConstants.SetPasswordFunctionName) ||
+                     (item.Config.Fun as List<string> != null && (item.Config.Fun as List<string>).Contains(JobMetadataConstants.SetPasswordFunctionName)))));
 
             var documentsCount = await providerV0.CountAll();
             // Uses <= so the loop also runs once when the count is zero, and runs one extra empty

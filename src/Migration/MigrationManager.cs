@@ -123,7 +123,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Migration
             // count other than one means the record was not changed and the step is treated as
             // failed.
             var count = await provider.Update(v => v.Version == currentVersion.Version, new Changes<VersionEntry>().Add(v => v.Version, version));
-            if (1 != count)
+            if (count != 1)
                 throw new MongoException("Couldn't save the new version in db.");
         }
 

@@ -1,11 +1,7 @@
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
-using MongoDB.Driver.Linq;
 using NationalInstruments.Skyline.DataStore.Core;
-using DataStore = NationalInstruments.Skyline.DataStore;
 using NationalInstruments.Skyline.DataStore.Providers.Mongo;
 using NationalInstruments.SystemsManagementService.Infrastructure.Groups;
 using NationalInstruments.SystemsManagementService.Infrastructure.Minion;
@@ -86,15 +82,15 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Migration
             {
                 // Groups keep their Id across versions, and the old record's Gid is the value
                 // minions stored before this step.
-                var grpId = groupsV0.FirstOrDefault(g => g.Id == group.Id)?.Gid;
-                if (grpId != null && !string.IsNullOrEmpty(grpId))
+                var oldGroupId = groupsV0.FirstOrDefault(g => g.Id == group.Id)?.Gid;
+                if (oldGroupId != null && !string.IsNullOrEmpty(oldGroupId))
                 {
                     // In every minion whose group list holds the old Gid, that entry is replaced with
                     // the new group Id, so the minion's other groups are kept.
-                    foreach (var minion in await minionProvider.Get(m => m.Groups.Data.Contains(grpId)))
+                    foreach (var minion in await minionProvider.Get(m => m.Groups.Data.Contains(oldGroupId)))
                     {
                         await minionProvider.Update(m => m.Id == minion.Id,
-                            new Changes<MinionEntry>().Add(m => m.Groups.Data, minion.Groups.Data.Select(id => id == grpId ? group.Id : id).ToList()));
+                            new Changes<MinionEntry>().Add(m => m.Groups.Data, minion.Groups.Data.Select(id => id == oldGroupId ? group.Id : id).ToList()));
                     }
                 }
             }
@@ -123,7 +119,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Migration
             var provider = new MongoDataProvider<MinionEntry>(dbContext, minionsCollectionName, new MinionsBsonDataModelRegistrar());
             // Copies the document's _id into minion_id where Id is null, so later queries by Id
             // match.
-            await provider.AddField(m => m.Id == null, "minion_id", "$_id");
+            await provider.AddField(m => m.Id == null, MinionMetadataConstants.MinionIdMinionProperty, "$" + MinionMetadataConstants.MongoIdMinionProperty);
         }
 
         public static async Task RunMigrationFive(MongoDataContext dbContext, string minionsCollectionName, string groupsCollectionName)
@@ -157,7 +153,8 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Migration
             var groupName = groups.FirstOrDefault(group => group.Id == groupId)?.Name;
             // A group id with no matching group, or a group with an empty name, leaves the minion
             // unchanged.
-            if (!string.IsNullOrEmpty(groupName)) {
+            if (!string.IsNullOrEmpty(groupName))
+            {
                 var changes = GetMinionPropertiesChanges(legacyGroupPropertyKey, minion, groupName);
                 await provider.Update(m => m.Id == minion.Id, changes);
             }
@@ -168,7 +165,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Migration
             return minion.Groups?.Data?.Count > 0;
         }
 
-        private static Changes<MinionEntry> GetMinionPropertiesChanges(string legacyGroupPropertyKey, MinionEntry minion, string groupPropertyKey)
+        private static Changes<MinionEntry> GetMinionPropertiesChanges(string legacyGroupPropertyKey, MinionEntry minion, string groupName)
         {
             var properties = minion.Properties;
             // When the minion has no properties, a new set is built holding only the Group entry
@@ -179,19 +176,17 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Migration
                 {
                     Data = new Dictionary<string, string>
                     {
-                        {legacyGroupPropertyKey, groupPropertyKey}
+                        {legacyGroupPropertyKey, groupName}
                     },
                     LastUpdatedTimestamp = DateTime.Now
                 };
             }
             else if (!properties.Data.ContainsKey(legacyGroupPropertyKey))
             {
-                properties.Data.Add(legacyGroupPropertyKey, groupPropertyKey);
+                properties.Data.Add(legacyGroupPropertyKey, groupName);
             }
 
-            var changes = new Changes<MinionEntry>().Add(m => m.Properties, properties);
-
-            return changes;
+            return new Changes<MinionEntry>().Add(m => m.Properties, properties);
         }
 
         public static async Task RunMigrationSix(MongoDataContext dbContext, string minionsCollectionName)

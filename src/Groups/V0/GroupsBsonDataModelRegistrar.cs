@@ -1,3 +1,4 @@
+using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using MongoDB.Bson.Serialization.Serializers;
 using NationalInstruments.Skyline.DataStore.Providers.Mongo;
@@ -24,14 +25,14 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Groups.V0
                     // Id is held as a string but stored as an ObjectId, so it must be a valid
                     // 24-character hex ObjectId string, or serialization fails.
                     cm.MapIdProperty(group => group.Id).SetElementName("_id")
-                      .SetSerializer(new StringSerializer(MongoDB.Bson.BsonType.ObjectId));
+                      .SetSerializer(new StringSerializer(BsonType.ObjectId));
                     cm.MapProperty(group => group.Gid).SetElementName("gid");
                     cm.MapProperty(group => group.LastUpdatedTimestamp).SetElementName("last_updated_timestamp");
                     cm.MapProperty(group => group.Name).SetElementName("name");
                     cm.MapProperty(group => group.Type).SetElementName("type");
                     cm.MapProperty(group => group.ParentGid).SetElementName("parentGid");
                     cm.GetMemberMap(group => group.LastUpdatedTimestamp)
-                      .SetSerializer(new DateTimeSerializer(DateTimeKind.Local, MongoDB.Bson.BsonType.DateTime));
+                      .SetSerializer(new DateTimeSerializer(DateTimeKind.Local, BsonType.DateTime));
                     cm.SetIsRootClass(true);
                 });
             }
