@@ -3,8 +3,10 @@ using NationalInstruments.SystemLink.Logging;
 using NationalInstruments.SystemLink.ServiceBase;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
+using System.Text;
 using System.Threading.Tasks;
 
 namespace NationalInstruments.SystemsManagementService.Infrastructure.Auth
@@ -134,7 +136,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Auth
             if (jsonBody != null)
             {
                 string serializedBody = Serialize(jsonBody);
-                httpMessage.Content = new StringContent(serializedBody, System.Text.Encoding.UTF8, JsonContentType);
+                httpMessage.Content = new StringContent(serializedBody, Encoding.UTF8, JsonContentType);
             }            
 
             return httpMessage;
@@ -233,7 +235,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Auth
         public async Task DeletePermanentApiKeyAsync(string apiKey, string apiKeyId)
         {
             // The id is formatted with the invariant culture and is not escaped.
-            Uri uri = new Uri(_baseUri, string.Format(System.Globalization.CultureInfo.InvariantCulture, DeleteKeyRoute, apiKeyId));
+            Uri uri = new Uri(_baseUri, string.Format(CultureInfo.InvariantCulture, DeleteKeyRoute, apiKeyId));
             try
             {               
                 var response = await _httpResiliencePolicies

@@ -54,14 +54,14 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Auth
                 var orgResponse = await GetDefaultOrg();
                 // Single throws when no workspace or more than one workspace is marked default, so
                 // a bad server state fails here.
-                _defaultWorkspaceId = orgResponse.Workspaces.Single(w => w.Default==true).Id;
+                _defaultWorkspaceId = orgResponse.Workspaces.Single(w => w.Default).Id;
             }
             return _defaultWorkspaceId;
         }
 
         private async Task<OrgResponse> GetDefaultOrg()
         {
-            if(_defaultOrg == null)
+            if (_defaultOrg == null)
             {
                 _defaultOrg = await _userServicesClient.GetSystemLinkOrgAsync(_whitelistedApiKey);
             }

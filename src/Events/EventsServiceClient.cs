@@ -97,12 +97,12 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Events
         {
             // The route has no leading slash, so the base URI must end with a slash to keep its
             // path.
-            var uploadUri = new Uri(_baseUri, route);
+            var uri = new Uri(_baseUri, route);
             // The request is rebuilt on each retry, because a sent HttpRequestMessage cannot be
             // reused.
-            return await _httpResiliencePolicies.GetWaitAndRetryPolicy(5, uploadUri, _logger).ExecuteAsync(async () =>
+            return await _httpResiliencePolicies.GetWaitAndRetryPolicy(5, uri, _logger).ExecuteAsync(async () =>
             {
-                var requestMessage = CreateRequestMessage(uploadUri, orgId, apiKey, jsonBody);
+                var requestMessage = CreateRequestMessage(uri, orgId, apiKey, jsonBody);
                 return await _client.SendAsync(requestMessage);
             }).ConfigureAwait(false);
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.Json;
@@ -57,7 +58,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.FileIngest
             get => _baseAddress;
             // A configured service URI always wins, so later assignments cannot redirect uploads.
             // Only when it is null is the assigned value used, falling back to localhost.
-            set => _baseAddress = _fileIngestionServiceUri != null ? _fileIngestionServiceUri : value ?? LocalhostUri;
+            set => _baseAddress = _fileIngestionServiceUri ?? value ?? LocalhostUri;
         }
 
         /// <summary>
@@ -105,7 +106,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.FileIngest
             var contentBytes = Encoding.UTF8.GetBytes(data);
             // Form field name "file" and the fixed file name are what the ingestion service reads
             // from the multipart body.
-            fileContent.Add(new StreamContent(new System.IO.MemoryStream(contentBytes)), "file", FileName);
+            fileContent.Add(new StreamContent(new MemoryStream(contentBytes)), "file", FileName);
             requestMessage.Content = fileContent;
             return requestMessage;
         }
@@ -124,11 +125,10 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.FileIngest
                 return null;
             }
 
-            var resultFileUri = await GetIdFromResponse(response).ConfigureAwait(false);
-            return resultFileUri;
+            return await GetUriFromResponse(response).ConfigureAwait(false);
         }
 
-        private async Task<string> GetIdFromResponse(HttpResponseMessage response)
+        private async Task<string> GetUriFromResponse(HttpResponseMessage response)
         {
             var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             // Expects a flat JSON object of string values. A body that is not one makes
