@@ -1,3 +1,4 @@
+using System;
 using NationalInstruments.SystemLink.Logging;
 
 namespace NationalInstruments.SystemsManagementService.Infrastructure
@@ -25,15 +26,15 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure
 
         int Port { get; }
 
-        System.Uri UserServicesUri { get; }
+        Uri UserServicesUri { get; }
 
         string WhitelistedApiKey { get; }
 
-        System.Uri LicenseServiceUri { get; }
+        Uri LicenseServiceUri { get; }
 
-        System.Uri FileIngestionServiceUri { get; }
+        Uri FileIngestionServiceUri { get; }
 
-        System.Uri SystemsManagementEventServiceUri { get; }
+        Uri SystemsManagementEventServiceUri { get; }
 
         string WebServerConfigurationDirectory { get; }
 
@@ -61,7 +62,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure
 
         int SaltBatchSize { get; }
 
-        System.Uri PillarOverriddenUri { get; }
+        Uri PillarOverriddenUri { get; }
 
         string PillarOverriddenCertificate { get; }
 

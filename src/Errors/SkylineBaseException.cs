@@ -21,7 +21,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Errors
         /// <summary>
         /// Initializes a new instance of the <see cref="SkylineBaseException"/> class with provided error code.
         /// </summary>
-        /// /// <param name="errorCode">The error code.</param>
+        /// <param name="errorCode">The error code.</param>
         public SkylineBaseException(int errorCode)
         {
             // This overload and the inner-only overload leave Message at the framework default.

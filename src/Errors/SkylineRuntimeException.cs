@@ -19,7 +19,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Errors
         /// <summary>
         /// Initializes a new instance of the <see cref="SkylineRuntimeException"/> class with provided error code.
         /// </summary>
-        /// /// <param name="errorCode">The error code.</param>
+        /// <param name="errorCode">The error code.</param>
         public SkylineRuntimeException(int errorCode)
             : base(errorCode)
         {

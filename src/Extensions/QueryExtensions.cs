@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Threading.Tasks;
 using NationalInstruments.Skyline.DataStore.Core;
 using NationalInstruments.Skyline.DataStore.Expressions;
 using MQuery = NationalInstruments.SystemsManagementService.Infrastructure.Model.Query;
@@ -31,7 +32,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Extensions
         /// <param name="query">The query.</param>
         /// <param name="provider">The Provider that we query with.</param>
         /// <returns>The entities matching the query.</returns>
-        public static async System.Threading.Tasks.Task<IEnumerable<object>>
+        public static async Task<IEnumerable<object>>
             Execute<T>(this MQuery query, ISelectableDataProvider<T> provider)
         {
             // A null filter is passed to the provider when no filter text is given.
@@ -64,7 +65,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Extensions
         internal static string CreateDefaultFilter()
         {
             // Filter text that matches every entity.
-            return $@"True";
+            return "True";
         }
 
         private static Expression<Func<T, bool>> ParseFilter<T>(string filter, Func<LambdaExpression, LambdaExpression> transform)
@@ -78,8 +79,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Extensions
             };
             var expression = FilterExpressionParser.Parse<T, bool>(filter);
             // The transform must keep the Func<T, bool> shape, or this cast throws.
-            expression = (Expression<Func<T, bool>>)transformWithKeyReplace(expression);
-            return expression;
+            return (Expression<Func<T, bool>>)transformWithKeyReplace(expression);
         }
 
         private static LambdaExpression ParseProjection<T>(string projection, Func<LambdaExpression, LambdaExpression> transform)
@@ -100,7 +100,7 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Extensions
         /// <param name="source">The collection to be converted to a list.</param>
         /// <typeparam name="T">The type of object contained in the collection.</typeparam>
         /// <returns>The converted list.</returns>
-        public static List<T> ToList<T>(this System.Linq.IQueryable source)
+        public static List<T> ToList<T>(this IQueryable source)
             where T : class
         {
             var list = new List<T>();

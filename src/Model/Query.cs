@@ -26,13 +26,13 @@ namespace NationalInstruments.SystemsManagementService.Infrastructure.Model
 
         /// <summary>
         /// Gets or sets the number of records that will be skipped.
-        /// Skipping zero records is the same as not setting SkipValue.
+        /// Skipping zero records is the same as not setting Skip.
         /// </summary>
         public int? Skip { get; set; }
 
         /// <summary>
         /// Gets or sets the number of records that will be retrieved.
-        /// Setting the TakeValue is required to use SkipValue as a page number.
+        /// Setting Take is required to use Skip as a page number.
         /// </summary>
         public int? Take { get; set; }
 
